@@ -1,0 +1,6 @@
+/*
+ * The four statuses a license can be in.
+ */
+namespace Valneren.Core.Licensing;
+
+public enum LicenseStatus { Trial, Active, Locked, Expired }

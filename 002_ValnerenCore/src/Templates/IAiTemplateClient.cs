@@ -1,0 +1,18 @@
+/*
+ * Asynchronous contract that sends plain text, with the licence key and hwId, to an AI service and
+ * yields an AiTemplateResult, cancellable through the token.
+ */
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Valneren.Core.Templates
+{
+    /// <summary>
+    /// Klient serwisu AI: konwersja plain-text na szablon z wypełnieniami.
+    /// </summary>
+    public interface IAiTemplateClient
+    {
+        Task<AiTemplateResult> ConvertAsync(string licenseKey, string hwId,
+                                            string text, CancellationToken ct);
+    }
+}
