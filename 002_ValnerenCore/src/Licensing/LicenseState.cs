@@ -5,8 +5,6 @@ using System;
 
 namespace Valneren.Core.Licensing;
 
-public enum LicenseStatus { Trial, Locked, Active, Expired }
-
 public sealed record LicenseState(
     LicenseStatus Status,
     DateTime? GraceStartedAt,
