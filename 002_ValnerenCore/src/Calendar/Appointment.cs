@@ -12,6 +12,6 @@ public sealed record Appointment(
     int DurationMin,
     string Notes,
     string Status,
-    string? Title = "",
+    string Title = "",
     int? RemindBeforeMin = null,
     DateTime? RemindedAt = null);

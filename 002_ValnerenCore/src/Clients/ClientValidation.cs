@@ -24,7 +24,7 @@ public static class ClientValidation
     /// The standard ИИН modulo-11 check with the official weight fallback. Wrong-length or
     /// non-digit input is invalid, never an error (validation must not throw).
     /// </summary>
-    public static bool IsValidIin(string iin)
+    public static bool IsValidIin(string? iin)
     {
         if (iin is null || iin.Length != 12 || !iin.All(char.IsAsciiDigit))
             return false;
@@ -54,7 +54,7 @@ public static class ClientValidation
     /// (1/2 = 18xx, 3/4 = 19xx, 5/6 = 20xx). Null for anything that does not decode — the
     /// caller checks <see cref="IsValidIin"/> first, this only answers what the prefix says.
     /// </summary>
-    public static DateTime? BirthDateFromIin(string iin)
+    public static DateTime? BirthDateFromIin(string? iin)
     {
         if (iin is null || iin.Length != 12 || !iin.All(char.IsAsciiDigit))
             return null;
@@ -86,7 +86,7 @@ public static class ClientValidation
     /// Canonical Kazakhstan form: "+7 XXX XXX XX XX". Ten digits get a leading 7; anything
     /// that does not end up as 11 digits starting with 7 or 8 gives null.
     /// </summary>
-    public static string NormalizePhone(string phone)
+    public static string? NormalizePhone(string? phone)
     {
         // Every non-digit is dropped first, so spaces, brackets, dashes and a plus sign all pass;
         // null counts as empty.

@@ -5,10 +5,10 @@ namespace Valneren.Core.Documents;
 
 /// <summary>
 /// Полный контекст документа для <see cref="DocumentValueMap.Build"/>.
-/// Клиенты 2-4 опциональны.
+/// Клиенты опциональны: пустой слот — null.
 /// </summary>
 public sealed record DocumentContext(
-    Client Client1,
+    Client? Client1,
     Client? Client2,
     Client? Client3,
     Client? Client4,

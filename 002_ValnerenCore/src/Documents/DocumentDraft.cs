@@ -14,5 +14,5 @@ public sealed record DocumentDraft(
     string DocDate,
     decimal Amount,
     string FilePath,
-    string TariffCode,
+    string? TariffCode,
     string? ClientNames = null);

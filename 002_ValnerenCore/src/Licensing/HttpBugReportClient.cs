@@ -21,7 +21,7 @@ public sealed class HttpBugReportClient : IBugReportClient
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower
     };
 
-    public async Task<bool> SendAsync(BugReport report, CancellationToken ct)
+    public async Task<bool> SendAsync(BugReport report, CancellationToken ct = default)
     {
         try
         {

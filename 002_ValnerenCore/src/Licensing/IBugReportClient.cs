@@ -5,5 +5,5 @@ namespace Valneren.Core.Licensing;
 
 public interface IBugReportClient
 {
-    Task<bool> SendAsync(BugReport report, CancellationToken ct);
+    Task<bool> SendAsync(BugReport report, CancellationToken ct = default);
 }

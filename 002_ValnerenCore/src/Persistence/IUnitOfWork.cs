@@ -13,5 +13,5 @@ namespace Valneren.Core.Persistence;
 public interface IUnitOfWork : IDisposable
 {
     SqliteConnection Connection { get; }
-    SqliteTransaction Transaction { get; }
+    SqliteTransaction? Transaction { get; }
 }

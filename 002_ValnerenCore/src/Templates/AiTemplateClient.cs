@@ -37,7 +37,7 @@ public sealed class HttpAiTemplateClient(string baseUrl = "https://license.valne
     };
 
     public async Task<AiTemplateResult> ConvertAsync(
-        string licenseKey, string hwId, string text, CancellationToken ct)
+        string licenseKey, string hwId, string text, CancellationToken ct = default)
     {
         try
         {

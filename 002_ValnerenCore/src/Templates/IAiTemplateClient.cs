@@ -13,6 +13,6 @@ namespace Valneren.Core.Templates
     public interface IAiTemplateClient
     {
         Task<AiTemplateResult> ConvertAsync(string licenseKey, string hwId,
-                                            string text, CancellationToken ct);
+                                            string text, CancellationToken ct = default);
     }
 }
