@@ -52,7 +52,7 @@ public static class ReceiptPdf
             Line(dc, "Дата оплаты", paid, ref y);
             Line(dc, "Способ оплаты", "Kaspi QR", ref y);
             Line(dc, "Срок лицензии", PurchaseFormat.Term(order.Months), ref y);
-            Line(dc, "Сумма", PurchaseFormat.Money(order.Amount, kiloSuffix: true), ref y);
+            Line(dc, "Сумма", PurchaseFormat.Money(order.Amount, unit: true), ref y);
 
             // The key row is drawn only when a key exists, so without one the footer sits 32 units
             // higher.

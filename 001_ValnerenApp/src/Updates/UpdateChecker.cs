@@ -26,7 +26,7 @@ public static class UpdateChecker
     /// </summary>
     private static readonly HttpClient Http = new()
     {
-        BaseAddress = new Uri("https://license.vendor.example"),
+        BaseAddress = new Uri(Shell.AppHost.ServerUrl),
         Timeout = TimeSpan.FromSeconds(10),
     };
 
