@@ -275,9 +275,9 @@ public static class DocxReader
 			RowFormat rowFormat = new() { LeftTwips = left, CellPaddingTwips = padding, HeightTwips = height };
 			TableRow row = new() { Format = rowFormat };
 
-			// boundary is a running sum of cell widths that starts at 0 rather than at left, and
-			// it becomes each cell's right edge: widths 2000 and 3000 give edges 2000 and 5000.
-			int boundary = 0;
+			// boundary is a running sum of cell widths that starts at the row's left edge, as
+			// layout measures edges from the margin: left 500, widths 2000 and 3000 give 2500, 5500.
+			int boundary = left;
 			int index = 0;
 			foreach (XElement cellElement in rowElement.Elements(W + "tc"))
 			{

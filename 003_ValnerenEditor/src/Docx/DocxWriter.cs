@@ -399,14 +399,14 @@ public static class DocxWriter
     }
 
     /// <summary>
-    /// Turns cumulative right edges into widths measured from the previous edge, starting at 0.
-    /// Edges 3000, 5000 and 7500 give widths 3000, 2000 and 2500; an edge that does not advance
-    /// gives 0, not a negative width.
+    /// Turns cumulative right edges into widths measured from the previous edge, starting at the
+    /// row's left edge. At left 500, edges 3000, 5000 and 7500 give widths 2500, 2000 and 2500;
+    /// an edge that does not advance gives 0, not a negative width.
     /// </summary>
     private static List<int> CellWidths(TableRow row)
     {
         var widths = new List<int>(row.Cells.Count);
-        var previous = 0;
+        var previous = row.Format.LeftTwips;
         foreach (var cell in row.Cells)
         {
             widths.Add(Math.Max(0, cell.Format.RightEdgeTwips - previous));

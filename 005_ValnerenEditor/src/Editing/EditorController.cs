@@ -187,10 +187,10 @@ public sealed class EditorController
             return false;
         }
 
-        if (backward)
+        if (backward && !ReferenceEquals(_outline.OwnerOf(target), _document.Blocks))
         {
             // Walking backward lands on the cell's last paragraph; go on to its
-            // first paragraph.
+            // first paragraph. The body paragraph before the table is kept as is.
             var cell = _outline.OwnerOf(target);
             while (target > 0 && ReferenceEquals(_outline.OwnerOf(target - 1), cell))
             {
@@ -347,7 +347,8 @@ public sealed class EditorController
         var offset = Caret.Offset;
         var text = paragraph.Text;
         // Splitting at the end of a paragraph skips the copy, and the new paragraph starts empty
-        // with the same paragraph format.
+        // with the same paragraph format and, in an empty run, the character format at the caret.
+        tail.Append(string.Empty, paragraph.FormatAt(offset));
         if (offset < text.Length)
         {
             // Move the text after the caret into the new paragraph as runs.
@@ -687,8 +688,9 @@ public sealed class EditorController
     private void PushUndo(bool coalesce)
     {
         // Any new edit makes the redo history unreachable, even one coalesced into the previous
-        // undo step.
+        // undo step, and ends the typing run; InsertText starts a new one after this call.
         _redo.Clear();
+        _typingRun = false;
         // A coalesced keystroke reuses the snapshot taken before the run's first character, so one
         // Undo removes the whole run.
         if (coalesce && _undo.Count > 0)

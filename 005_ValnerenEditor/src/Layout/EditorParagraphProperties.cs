@@ -59,7 +59,7 @@ internal sealed class EditorParagraphProperties : TextParagraphProperties
             char leader = tab.Leader switch
             {
                 TabLeader.Dots => '.',
-                TabLeader.Underscore => '_',
+                TabLeader.Underline => '_',
                 _ => default,
             };
 
