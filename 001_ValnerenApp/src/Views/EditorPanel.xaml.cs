@@ -40,7 +40,7 @@ public partial class EditorPanel : UserControl
 		ShowPageMargins();
 	}
 	// Привязка контролов к модели документа
-	public DocumentModel Document
+	public DocumentModel? Document
 	{
 		get => Editor.Document;
 		set
@@ -65,6 +65,7 @@ public partial class EditorPanel : UserControl
 	// Синхронизация панели инструментов с форматированием в позиции ввода.
 	private void UpdateToolbar()
 	{
+		ShowPageMargins();
 		UndoButton.IsEnabled = Editor.CanUndo;
 		RedoButton.IsEnabled = Editor.CanRedo;
 
@@ -95,13 +96,15 @@ public partial class EditorPanel : UserControl
 		try
 		{
 			var section = Editor.Section;
-			MarginLeft.Text   = CmText(section.MarginLeftTwips);
-			MarginRight.Text  = CmText(section.MarginRightTwips);
-			MarginTop.Text    = CmText(section.MarginTopTwips);
-			MarginBottom.Text = CmText(section.MarginBottomTwips);
+			ShowMargin(MarginLeft,   section.MarginLeftTwips);
+			ShowMargin(MarginRight,  section.MarginRightTwips);
+			ShowMargin(MarginTop,    section.MarginTopTwips);
+			ShowMargin(MarginBottom, section.MarginBottomTwips);
 		}
 		finally { _toolbarUpdating = false; }
 	}
+	// A box that already holds this margin keeps its text, so a refresh while typing "2," leaves it be.
+	private static void ShowMargin(TextBox box, int twips) { if (Twips.FromCm(CmValue(box.Text)) != twips) { box.Text = CmText(twips); } }
 	/// <summary>
 	/// Each transform copies the format it receives with one flag inverted; 'with' keeps every
 	/// other field.
