@@ -5,10 +5,11 @@
  * Unhandled exceptions from the UI thread and from elsewhere are appended to crash.log in the
  * local data folder; UI ones are also shown to the user without ending the process. The tray and
  * main window call back into ShowMain and ExitApp, and OnExit disposes everything that was
- * started.
+ * started. Serilog writes to valneren-<month>.log in the same data folder and is flushed on exit.
  */
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
+using Serilog;
 using Valneren.App.Shell;
 using Valneren.App.Templates;
 using Valneren.App.Updates;
@@ -96,6 +97,9 @@ public partial class App : Application
         var dataDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valneren");
         System.IO.Directory.CreateDirectory(dataDir);
         _crashLogPath = System.IO.Path.Combine(dataDir, "crash.log");
+        Log.Logger = new LoggerConfiguration()
+            .WriteTo.File(System.IO.Path.Combine(dataDir, "valneren-.log"), rollingInterval: RollingInterval.Month)
+            .CreateLogger();
 
         Host = AppHost.Build(dataDir);
 
@@ -272,6 +276,7 @@ public partial class App : Application
         _showEvent?.Dispose();
         _instanceMutex?.Dispose();
         Host?.Dispose();
+        Log.CloseAndFlush();
 
         base.OnExit(e);
     }

@@ -31,13 +31,13 @@ namespace Valneren.App.Shell;
 public static class LicenseGuard
 {
     /// <summary>
-    /// Runs the full startup evaluation on every call; only Blocked and Expired block, and every
+    /// Runs the full startup evaluation on every call; only Locked and Expired block, and every
     /// other status lets the feature run.
     /// </summary>
     public static bool IsBlocked(LicenseManager license)
     {
         LicenseStatus status = license.EvaluateOnStartup().Status;
-        return status is LicenseStatus.Blocked or LicenseStatus.Expired;
+        return status is LicenseStatus.Locked or LicenseStatus.Expired;
     }
 
     /// <summary>
@@ -54,6 +54,13 @@ public sealed class AppHost : IDisposable
 
     // Публичный ключ Ed25519 сервера лицензий: им клиент проверяет подписи лицензий и ответов сервера.
     private const string ServerPublicKeyBase64 = "6BWPcJgGOtgwukmXCKjmOUoQbBOHpexZag1zAv1b6Rs=";
+
+    /// <summary>
+    /// Address of the licence server for every HTTP client and the update check; the environment
+    /// variable VALNEREN_SERVER, when set, points them all at another server.
+    /// </summary>
+    public static readonly string ServerUrl =
+        Environment.GetEnvironmentVariable("VALNEREN_SERVER") ?? "https://license.ixlatro.kz";
 
     /// <summary>
     /// Private, so instances come only from Build.
@@ -91,7 +98,7 @@ public sealed class AppHost : IDisposable
         services.AddTransient<IAnalyticsRepository, AnalyticsRepository>();
         // The HTTP clients are built once, as singleton instances that share the same server base
         // address.
-        services.AddSingleton<IServerChallengeClient>(new HttpChallengeClient("https://license.ixlatro.kz"));
+        services.AddSingleton<IServerChallengeClient>(new HttpChallengeClient(ServerUrl));
         // The server public key is decoded from Base64 each time a LicenseManager is resolved.
         services.AddTransient(sp => new LicenseManager(
             sp.GetRequiredService<ILicenseRepository>(),
@@ -99,7 +106,7 @@ public sealed class AppHost : IDisposable
             sp.GetRequiredService<IMachineIdProvider>(),
             sp.GetRequiredService<IServerChallengeClient>(),
             Convert.FromBase64String(ServerPublicKeyBase64)));
-        services.AddSingleton<IPurchaseClient>(new HttpPurchaseClient("https://license.ixlatro.kz"));
+        services.AddSingleton<IPurchaseClient>(new HttpPurchaseClient(ServerUrl));
         // The client version sent to purchasing is the assembly version cut to three parts, for
         // example "1.4.2", or "0" when the assembly has no version.
         services.AddTransient(sp => new PurchaseService(
@@ -114,14 +121,16 @@ public sealed class AppHost : IDisposable
         services.AddTransient<SettingsViewModel>();
         services.AddTransient<TariffsViewModel>();
         services.AddTransient<LicenseViewModel>();
-        services.AddSingleton<IBugReportClient>(new HttpBugReportClient("https://license.ixlatro.kz"));
-        services.AddSingleton<IAiTemplateClient>(new HttpAiTemplateClient("https://license.ixlatro.kz"));
+        services.AddSingleton<IBugReportClient>(new HttpBugReportClient(ServerUrl));
+        services.AddSingleton<IAiTemplateClient>(new HttpAiTemplateClient(ServerUrl));
         services.AddTransient<AiTemplateViewModel>();
         services.AddTransient<HelpViewModel>();
         services.AddTransient<SettingsPageViewModel>();
         services.AddTransient<CalendarViewModel>();
         services.AddTransient<ScannerViewModel>();
         services.AddTransient<DashboardViewModel>();
+        // One main window, so one shell view model, subscribed to the store for the whole run.
+        services.AddSingleton<MainViewModel>();
         // A singleton, so every view model sees and changes the same current page.
         services.AddSingleton<NavigationStore>();
         return new AppHost(services.BuildServiceProvider());

@@ -8,6 +8,7 @@
  */
 using Valneren.App.Rtf;
 using Valneren.Core.Templates;
+using Valneren.Editor.Placeholders;
 using Valneren.Editor.Rtf;
 
 using System;
@@ -137,7 +138,7 @@ public static class BuiltinTemplates
                 var doc = RtfReader.Read(File.ReadAllBytes(path));
                 // Placeholder tokens found in the parsed document; they are stored as a JSON array
                 // string in the row.
-                string[] tokens = [.. DocumentPlaceholders.FindTokens(doc)];
+                string[] tokens = [.. ModelFiller.FindTokens(doc)];
                 // Each row carries the set name, the subfolder type, the file name, the full path,
                 // the token JSON and the current UTC time.
                 templates.Upsert(new Template(

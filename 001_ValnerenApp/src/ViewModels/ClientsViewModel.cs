@@ -164,7 +164,7 @@ public sealed partial class ClientsViewModel : ObservableObject
 
             // Phone normalization runs only after validation has accepted the raw input.
             if (!string.IsNullOrWhiteSpace(Phone))
-                Phone = ClientValidation.NormalizePhone(Phone);
+                Phone = ClientValidation.NormalizePhone(Phone)!;
             Email = Email.Trim();
 
             if (SelectedClient is null)

@@ -99,9 +99,9 @@ public sealed partial class DashboardViewModel : ObservableObject
         // --- Статус лицензии на дашборде ---
         (LicenseStatusText, LicenseStatusColor) = _license.EvaluateOnStartup().Status switch
         {
-            LicenseStatus.Activated => ("Активна", "#16A34A"),
+            LicenseStatus.Active => ("Активна", "#16A34A"),
             LicenseStatus.Trial => ("Пробный период", "#F59E0B"),
-            LicenseStatus.Disabled => ("Заблокирована", "#DC2626"),
+            LicenseStatus.Locked => ("Заблокирована", "#DC2626"),
             LicenseStatus.Expired => ("Истекла", "#DC2626"),
             _ => ("—", "#6B7280"),
         };

@@ -38,12 +38,12 @@ public sealed partial class HelpViewModel : ObservableObject
         var state = _license.EvaluateOnStartup();
         HwId = state.HwId;
         // An active licence with an expiry date shows that date in local time as dd.MM.yyyy. Any
-        // status other than Active, Trial or Blocked shows the expired text.
+        // status other than Active, Trial or Locked shows the expired text.
         LicenseText = state.Status switch
         {
             LicenseStatus.Active => $"Активна{(state.ExpiresAt is { } e ? $", действует до {e.ToLocalTime():dd.MM.yyyy}" : string.Empty)}",
             LicenseStatus.Trial => "Пробный период",
-            LicenseStatus.Blocked => "Заблокирована",
+            LicenseStatus.Locked => "Заблокирована",
             _ => "Истекла",
         };
     }

@@ -143,7 +143,7 @@ public sealed partial class LicenseViewModel : ObservableObject
         var state = _license.EvaluateOnStartup();
         HwId = state.HwId;
         // «Продлить» для тех, кто уже платил, даже если лицензия сейчас без срока.
-        BuyButtonText = state.Status is LicenseStatus.Active or LicenseStatus.Revoked
+        BuyButtonText = state.Status is LicenseStatus.Active or LicenseStatus.Expired
             ? "Продлить" : "Купить";
 
         switch (state.Status)
@@ -155,7 +155,7 @@ public sealed partial class LicenseViewModel : ObservableObject
                     ? $"Действует до {a.ToLocalTime():dd.MM.yyyy}." : string.Empty;
                 break;
 
-            case LicenseStatus.Grace:
+            case LicenseStatus.Trial:
             {
                 StatusText = "Пробный период";
                 StatusColor = "#F59E0B";
@@ -169,14 +169,14 @@ public sealed partial class LicenseViewModel : ObservableObject
                 break;
             }
 
-            case LicenseStatus.Expired:
+            case LicenseStatus.Locked:
                 StatusText = "Заблокирована";
                 StatusColor = "#DC2626";
                 DetailsText = "Создание и редактирование документов недоступно. " +
                               "Купите лицензию ниже на этой странице или введите ключ, если он у вас есть.";
                 break;
 
-            case LicenseStatus.Revoked:
+            case LicenseStatus.Expired:
                 StatusText = "Истекла";
                 StatusColor = "#DC2626";
                 DetailsText = "Срок лицензии закончился или давно не было связи с сервером. " +

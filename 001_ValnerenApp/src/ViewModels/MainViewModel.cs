@@ -1,11 +1,15 @@
 /*
  * Holds the main screen's bindable state and passes page switches to a shared NavigationStore. The
  * toolkit generates change-notifying properties from the marked fields and a NavigateCommand from
- * Navigate.
+ * Navigate. CurrentPage follows the store, and every page switch re-reads the header: today's date
+ * and the licence status, colour and term from LicenseManager, labelled as on the dashboard.
  */
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valneren.App.Shell;
+using Valneren.Core.Licensing;
+using Status = Valneren.Core.Licensing.LicenseStatus;
 
 namespace Valneren.App.ViewModels;
 
@@ -19,9 +23,45 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _tariffStatus = "—";
     [ObservableProperty] private string _currentDateText = "";
 
-    public MainViewModel(NavigationStore nav)
+    private readonly LicenseManager _license;
+
+    public MainViewModel(NavigationStore nav, LicenseManager license)
     {
         _nav = nav;
+        _license = license;
+        CurrentPage = nav.Current;
+        _nav.Changed += (_, page) =>
+        {
+            CurrentPage = page;
+            RefreshHeader();
+        };
+        RefreshHeader();
+    }
+
+    /// <summary>Дата и статус лицензии в шапке окна.</summary>
+    public void RefreshHeader()
+    {
+        var ru = CultureInfo.GetCultureInfo("ru-RU");
+        CurrentDateText = DateTime.Today.ToString("dddd, d MMMM yyyy", ru);
+        var state = _license.EvaluateOnStartup();
+        (LicenseStatus, LicenseStatusColor) = state.Status switch
+        {
+            Status.Active => ("Активна", "#16A34A"),
+            Status.Trial => ("Пробный период", "#F59E0B"),
+            Status.Locked => ("Заблокирована", "#DC2626"),
+            Status.Expired => ("Истекла", "#DC2626"),
+            _ => ("—", "#6B7280"),
+        };
+        // The term: the expiry date of a key, or the trial days left counted as on the licence page.
+        var trialDays = state.GraceStartedAt is { } g
+            ? Math.Max(0, LicenseManager.GraceDays - (int)(DateTime.UtcNow - g).TotalDays)
+            : LicenseManager.GraceDays;
+        TariffStatus = state.Status switch
+        {
+            Status.Active when state.ExpiresAt is { } e => $"до {e.ToLocalTime():dd.MM.yyyy}",
+            Status.Trial => $"осталось дней: {trialDays} из {LicenseManager.GraceDays}",
+            _ => "—",
+        };
     }
 
     /// <summary>

@@ -1,12 +1,15 @@
 /*
  * Loads the notary's name forms, licence texts, paths and language from the settings store, and
- * the town and justice-office texts from the region store, into bindable properties. The Save
- * command writes the edits back to both stores. The CommunityToolkit generators turn each
- * underscored field into a notifying property and each [RelayCommand] method into a command.
+ * the town and justice-office texts from the region store, into bindable properties, with the two
+ * window choices: start with Windows (AutoStart) and close to the tray (a region-store key). The
+ * Save command writes the edits back to both stores and to AutoStart. The CommunityToolkit
+ * generators turn each underscored field into a notifying property and each [RelayCommand] method
+ * into a command.
  * Loading happens once, in the constructor, and nothing here reloads afterwards.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Valneren.App.Shell;
 using Valneren.App.Views;
 using Valneren.Core.Region;
 using Valneren.Core.Settings;
@@ -64,6 +67,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] private string _language = "ru";
     [ObservableProperty] private string _backupPath = string.Empty;
+    /// <summary>Запуск вместе с Windows (в трей) и сворачивание в трей при закрытии окна.</summary>
+    [ObservableProperty] private bool _startWithWindows;
+    [ObservableProperty] private bool _closeToTray;
     /// <summary>
     /// Only Save sets this message, after all of its writes have returned.
     /// </summary>
@@ -103,6 +109,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         LocationKz = _regionRepo.Get(LocationKzKey) ?? string.Empty;
         JusticeRu = _regionRepo.Get(JusticeRuKey) ?? string.Empty;
         JusticeKz = _regionRepo.Get(JusticeKzKey) ?? string.Empty;
+        StartWithWindows = AutoStart.IsEnabled;
+        CloseToTray = _regionRepo.Get(App.CloseToTrayKey) != "0";
     }
 
     [RelayCommand]
@@ -122,8 +130,10 @@ public sealed partial class SettingsViewModel : ObservableObject
             FullNameKzDative = FullNameKzDative,
             LicenseTextRu = LicenseTextRu,
             LicenseTextKz = LicenseTextKz,
+            TemplatesPath = TemplatesPath,
             LicensePath = LicensePath,
             Language = Language,
+            BackupPath = BackupPath,
         });
         // Each text is written to the region store under its key with the scope "local", and only
         // after the settings record has been saved.
@@ -131,6 +141,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         _regionRepo.Set(LocationKzKey, LocationKz, "local");
         _regionRepo.Set(JusticeRuKey, JusticeRu, "local");
         _regionRepo.Set(JusticeKzKey, JusticeKz, "local");
+        _regionRepo.Set(App.CloseToTrayKey, CloseToTray ? "1" : "0", "local");
+        AutoStart.Set(StartWithWindows);
         Status = "Данные нотариуса сохранены.";
     }
 

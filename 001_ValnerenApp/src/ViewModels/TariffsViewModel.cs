@@ -77,8 +77,8 @@ public sealed partial class TariffsViewModel : ObservableObject
             Region: Region,
             Name: Name,
             BaseAmount: ParseAmount(),
-            EffectiveFrom: DateTime.UtcNow,
-            IsActive: true));
+            UpdatedAt: DateTime.UtcNow,
+            IsCustom: true));
         Refresh();
         Status = $"Тариф «{Name}» сохранён.";
     }

@@ -4,21 +4,22 @@
  * after every rebuild.
  */
 using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using Valneren.Core.Templates;
 
 namespace Valneren.App.ViewModels;
 
 /// <summary>Узел дерева в сайдбаре шаблонов: наборы верхнего уровня, под ними группы по типу документа, листиками — конкретные шаблоны в алфавитном порядке файлов.</summary>
-public sealed class TemplateNode
+public sealed partial class TemplateNode : ObservableObject
 {
     public string Name { get; init; } = string.Empty;
     public string Key { get; init; } = string.Empty; // для set-узла — его имя, для группы — её тип
     public Template? Template { get; init; } // null у всех групп-узлов, не null только у листика (сам шаблон)
     public ObservableCollection<TemplateNode> Children { get; } = new();
     /// <summary>
-    /// Raises no change notification, so a binding won't see later changes made from code.
+    /// Bound two-way to the tree item, so Refresh can read and restore what the user expanded.
     /// </summary>
-    public bool IsExpanded { get; set; }
+    [ObservableProperty] private bool _isExpanded;
 
     /// <summary>Строит дерево: первым идёт набор БАЗОВЫЕ ШАБЛОНЫ, остальные наборы и группы — по имени.</summary>
     public static ObservableCollection<TemplateNode> BuildTree(IEnumerable<Template> templates)

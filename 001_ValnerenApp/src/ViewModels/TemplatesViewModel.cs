@@ -17,6 +17,7 @@ using Valneren.App.Templates;
 using Valneren.Core.Documents;
 using Valneren.Core.Settings;
 using Valneren.Core.Templates;
+using Valneren.Editor.Placeholders;
 using Valneren.Editor.Rtf;
 
 namespace Valneren.App.ViewModels;
@@ -362,7 +363,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
             {
                 // A file that cannot be read or parsed only raises the failed count, and the scan
                 // goes on with the next file.
-                var tokens = DocumentPlaceholders.FindTokens(RtfReader.Read(File.ReadAllBytes(file))).ToArray();
+                var tokens = ModelFiller.FindTokens(RtfReader.Read(File.ReadAllBytes(file))).ToArray();
                 var unknown = tokens.Where(t => !known.Contains(t)).ToArray();
                 if (unknown.Length > 0)
                 {
@@ -420,7 +421,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         // the later Refresh shows whatever record exists.
         try
         {
-            var tokens = DocumentPlaceholders.FindTokens(RtfReader.Read(File.ReadAllBytes(path))).ToArray();
+            var tokens = ModelFiller.FindTokens(RtfReader.Read(File.ReadAllBytes(path))).ToArray();
             var (type, name) = ClassifyByFolder(path);
             _templates.Upsert(new Template(
                 0, type, name, Path.GetFileName(path), path,

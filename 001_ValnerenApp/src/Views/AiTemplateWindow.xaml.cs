@@ -15,7 +15,6 @@ public partial class AiTemplateWindow : Window
     {
         InitializeComponent();
         DataContext = App.Host.Services.GetRequiredService<AiTemplateViewModel>();
-        PrivacyText.Text = "Не вставляйте персональные данные клиентов (ФИО, ИИН, адреса). " +
-                           "Ответственность за передачу персональных данных лежит на пользователе.";
+        PrivacyText.Text = AiTemplateViewModel.PrivacyNotice;
     }
 }

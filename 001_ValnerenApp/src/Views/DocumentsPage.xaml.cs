@@ -110,8 +110,8 @@ public partial class DocumentsPage : UserControl
         var values = _vm.BuildValues();
         var filled = 0;
         // The fill runs through Editor.Edit, and the lambda captures the count that
-        // DocumentPlaceholders.Fill returns.
-        Editor.Edit(document => filled = DocumentPlaceholders.Fill(document, values));
+        // ModelFiller.Fill returns.
+        Editor.Edit(document => filled = ModelFiller.Fill(document, values));
         // The document is marked dirty even when nothing was substituted.
         _vm.MarkDirty();
 

@@ -233,8 +233,7 @@ public partial class TemplatesPage : UserControl
 
     private void InsertPlaceholder_Click(object sender, RoutedEventArgs e)
     {
-        // Each button's Tag is bound to its placeholder item, so an item that is not a string is
-        // ignored.
+        // Each button's Tag is bound to its placeholder's token string.
         if (sender is not FrameworkElement fe || fe.Tag is not string token)
         {
             return;
