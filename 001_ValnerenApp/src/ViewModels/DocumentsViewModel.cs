@@ -422,7 +422,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
 
     // ВЫДАТЬ НОМЕР И СОХРАНИТЬ: делает черновик выданным документом;
     // правка уже выданного сохраняется по тому же пути
-    public long? SaveNew(Func<string, byte[]?> renderDocx, Func<string, byte[]?> renderRtf)
+    public long? SaveNew(Func<string, byte[]> renderDocx, Func<string, byte[]> renderRtf)
     {
         // A blocked license stops the save before any directory, file or client record is touched.
         if (!LicenseAllows()) return null;
