@@ -286,7 +286,7 @@ public sealed partial class LicenseViewModel : ObservableObject
         }
         else
         {
-            IsPurchaseOpen = true;
+            IsPurchaseOpen = IsChoosing = true;
             if (Plans.Count == 0) _ = LoadPlansAsync();
         }
     }
@@ -450,7 +450,7 @@ public sealed partial class LicenseViewModel : ObservableObject
         if (order.Status == "mismatch")
         {
             PurchaseMessage = "Сумма платежа не совпала с заказом. Обратитесь к поставщику, номер заказа "
-                              + order.OrderId[..8].ToUpperInvariant() + ".";
+                              + order.OrderId[..Math.Min(8, order.OrderId.Length)].ToUpperInvariant() + ".";
         }
         else if (expired)
         {
