@@ -172,6 +172,8 @@ public partial class App : Application
             var licenses = scope.ServiceProvider.GetRequiredService<LicenseManager>();
             var version = typeof(App).Assembly.GetName().Version?.ToString(3) ?? "0";
             await licenses.TryRefreshAsync("Valneren", version);
+            // The refresh may change the status shown in the main window's header.
+            Host.Services.GetRequiredService<ViewModels.MainViewModel>().RefreshHeader();
         }
         catch
         {

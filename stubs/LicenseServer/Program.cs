@@ -32,13 +32,13 @@ Order WithNewQr(Order o, HttpRequest req) => o with
     ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(15).ToString("o"),
 };
 
-app.MapPost("/v1/challenge", (ChallengeRequest _) =>
+app.MapPost("/v1/challenge", () =>
     new ChallengeReply(false, null, null, "unknown_key"));
 
-app.MapPost("/v1/trial", (TrialRequest _) =>
+app.MapPost("/v1/trial", () =>
     new ChallengeReply(false, null, null, "unavailable"));
 
-app.MapPost("/v1/ai/template", (AiRequest _) =>
+app.MapPost("/v1/ai/template", () =>
     new AiReply(false, null, "unknown_key", 0, 0));
 
 app.MapGet("/v1/plans", () => plans);
@@ -79,13 +79,10 @@ app.MapGet("/v1/latest", () => new LatestReply(latest, "", ""));
 
 app.Run();
 
-record ChallengeRequest(string Hwid, string? LicenseKey, string Product, string Version, string Nonce);
-record TrialRequest(string Hwid, string Product, string Version, string Nonce);
 record ChallengeReply(bool Ok, string? Payload, byte[]? Signature, string? Reason);
-record AiRequest(string LicenseKey, string Hwid, string Text);
 record AiReply(bool Ok, string? Text, string? Error, int Used, int Limit);
 record Plan(string Title, int Months, long Price);
-record OrderRequest(string Hwid, int Months, string Method, string Phone, string Product, string Version);
+record OrderRequest(string Hwid, int Months, string Method);
 record Order(string OrderId, int Months, long Amount, string Status, string Method, string QrUrl, string ExpiresAt);
 record OrderReply(bool Ok, Order? Order, string? Error, string? Message);
 record BugReportRequest(string? Description, string Version, string Windows, string Hwid, string? License, string? Log);

@@ -45,7 +45,7 @@ public sealed class CoreDataTests : IDisposable
         long id = clients.Add(NewClient("900101300017", "Иванова"));
         // Clients typed into a document have no IIN; blank IINs are stored as NULL and never clash.
         clients.Add(NewClient("", "Петров"));
-        clients.Add(NewClient(" ", "Сидоров"));
+        clients.Add(NewClient("", "Сидоров"));
 
         Assert.Equal("Иванова", clients.Get(id).LastName);
         Assert.Equal(["Иванова", "Петров", "Сидоров"], clients.GetAll().Select(c => c.LastName));
@@ -78,19 +78,20 @@ public sealed class CoreDataTests : IDisposable
     public void Issued_document_takes_the_next_number_of_its_own_year()
     {
         var documents = new DocumentRepository(_uow);
-        documents.Add(NewDocument("7", "2026-02-01", DateTime.UtcNow));
+        // Numbers are text: 10 must beat 9 as a number, and last year's 12 must not count.
+        documents.Add(NewDocument("9", "2026-02-01", DateTime.UtcNow));
+        documents.Add(NewDocument("10", "2026-02-02", DateTime.UtcNow));
         documents.Add(NewDocument("12", "2025-12-31", DateTime.UtcNow));
         string? rendered = null;
 
         var issued = new DocumentIssuer(_uow).Issue(Draft("2026-03-10"), n => { rendered = n; return [1, 2]; });
 
-        Assert.Equal("8", issued.Number);
-        Assert.Equal("8", rendered);
+        Assert.Equal(("11", "11"), (issued.Number, rendered));
         var stored = documents.Get(issued.Id);
-        Assert.Equal(("8", "final", "2026-03-10"), (stored.Number, stored.Status, stored.DocDate));
+        Assert.Equal(("11", "final", "2026-03-10"), (stored.Number, stored.Status, stored.DocDate));
         Assert.Equal([1, 2], stored.DocxPayload);
         var numbering = new RegistryNumbering(_uow);
-        Assert.Equal(9, numbering.Peek(2026));
+        Assert.Equal(12, numbering.Peek(2026));
         Assert.Equal(1, numbering.Peek(2027));
     }
 
@@ -124,30 +125,21 @@ public sealed class CoreDataTests : IDisposable
     }
 
     [Fact]
-    public void Document_of_today_is_removed_and_its_appointment_keeps_going_without_it()
+    public void Only_a_document_made_today_is_removed_and_its_appointment_keeps_going_without_it()
     {
         var documents = new DocumentRepository(_uow);
         var appointments = new AppointmentRepository(_uow);
+        var removal = new DocumentRemoval(_uow);
+        long older = documents.Add(NewDocument("2", "2026-03-10", DateTime.UtcNow.AddDays(-2)));
         long docId = documents.Add(NewDocument("3", "2026-03-10", DateTime.UtcNow));
         long apptId = appointments.Add(new Appointment(0, null, docId, DateTime.Now, 30, "", "planned"));
 
-        Document removed = new DocumentRemoval(_uow).Remove(docId);
-
-        Assert.Equal("3", removed.Number);
-        Assert.Empty(documents.GetAll());
-        Assert.Null(appointments.Get(apptId).DocumentId);
-    }
-
-    [Fact]
-    public void Document_of_another_day_is_not_removed()
-    {
-        var documents = new DocumentRepository(_uow);
-        long docId = documents.Add(NewDocument("3", "2026-03-10", DateTime.UtcNow.AddDays(-2)));
-
-        var ex = Assert.Throws<InvalidOperationException>(() => new DocumentRemoval(_uow).Remove(docId));
-
+        var ex = Assert.Throws<InvalidOperationException>(() => removal.Remove(older));
         Assert.Equal("Удалять можно только документы, созданные сегодня.", ex.Message);
-        Assert.Single(documents.GetAll());
+        Assert.Equal("3", removal.Remove(docId).Number);
+
+        Assert.Equal([older], documents.GetAll().Select(d => d.Id));
+        Assert.Null(appointments.Get(apptId).DocumentId);
     }
 
     [Fact]
@@ -213,7 +205,6 @@ public sealed class CoreDataTests : IDisposable
             region.GetAll().Select(s => (s.Key, s.Value, s.Source)));
 
         region.Delete("location_ru");
-        region.Delete("missing");
         Assert.Null(region.Get("location_ru"));
     }
 

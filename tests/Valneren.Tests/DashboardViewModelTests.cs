@@ -9,6 +9,7 @@ using Valneren.Core.Calendar;
 using Valneren.Core.Clients;
 using Valneren.Core.Documents;
 using Valneren.Core.Licensing;
+using System.Windows.Input;
 using Valneren.Core.Persistence;
 using Xunit;
 
@@ -62,45 +63,27 @@ public sealed class DashboardViewModelTests : IDisposable
     public void Period_buttons_and_arrows_label_the_range_relative_to_today()
     {
         var vm = Create();
-        var today = DateTime.Today;
-        var titles = new List<string>();
+        string After(params ICommand[] commands)
+        {
+            foreach (var command in commands) command.Execute(null);
+            return vm.PeriodTitle;
+        }
 
         vm.ShowDayCommand.Execute(null);
-        titles.Add(vm.RangeText);
-        vm.PrevPeriodCommand.Execute(null);
-        titles.Add(vm.PeriodTitle);
-        vm.ShowWeekCommand.Execute(null);
-        vm.GoTodayCommand.Execute(null);
-        titles.Add(vm.PeriodTitle);
-        vm.PrevPeriodCommand.Execute(null);
-        titles.Add(vm.PeriodTitle);
-        vm.NextPeriodCommand.Execute(null);
-        vm.NextPeriodCommand.Execute(null);
-        titles.Add(vm.PeriodTitle);
-        vm.ShowMonthCommand.Execute(null);
-        vm.GoTodayCommand.Execute(null);
-        titles.Add(vm.PeriodTitle);
-        vm.PrevPeriodCommand.Execute(null);
-        titles.Add(vm.PeriodTitle);
+        Assert.Equal($"Сегодня · {DateTime.Today:dd.MM.yyyy}", vm.RangeText);
+        var titles = new[]
+        {
+            After(vm.PrevPeriodCommand), After(vm.ShowWeekCommand, vm.GoTodayCommand),
+            After(vm.PrevPeriodCommand), After(vm.NextPeriodCommand, vm.NextPeriodCommand),
+            After(vm.ShowMonthCommand, vm.GoTodayCommand), After(vm.PrevPeriodCommand),
+        };
 
-        var lastMonth = today.AddMonths(-1);
+        var lastMonth = DateTime.Today.AddMonths(-1);
         var monthName = System.Globalization.CultureInfo.GetCultureInfo("ru-RU").DateTimeFormat.GetMonthName(lastMonth.Month);
         Assert.Equal(
-            [$"Сегодня · {today:dd.MM.yyyy}", "Вчера", "Эта неделя", "Прошлая неделя", "Следующая неделя", "Этот месяц",
+            ["Вчера", "Эта неделя", "Прошлая неделя", "Следующая неделя", "Этот месяц",
                 $"{char.ToUpper(monthName[0])}{monthName[1..]} {lastMonth.Year}"],
             titles);
         Assert.True(vm.IsMonth);
-    }
-
-    private sealed class FixedMachine : IMachineIdProvider
-    {
-        public string GetHwId() => "HW-TEST";
-    }
-
-    /// <summary>Never asked: the dashboard only evaluates the stored licence.</summary>
-    private sealed class SilentServer : IServerChallengeClient
-    {
-        public Task<ChallengeResponse> ChallengeAsync(string hwId, string licenseKey, string product, string version,
-            string nonce, CancellationToken ct) => throw new InvalidOperationException();
     }
 }

@@ -41,6 +41,7 @@ public class DocumentValuesTests
             ["[[СУММА]]"] = "1 234 567 тенге",
             ["[[СУММА_КЗ]]"] = "1 234 567 теңге",
         }.OrderBy(p => p.Key, StringComparer.Ordinal), map.OrderBy(p => p.Key, StringComparer.Ordinal));
+        Assert.DoesNotContain("[[СУММА]]", DocumentValueMap.Build(ctx with { Amount = 0 }).Keys);
     }
 
     [Theory]

@@ -68,16 +68,12 @@ public class EditorControllerTests
         Type(editor, "e");
         Assert.Equal(["abd", "e"], Texts(editor));
 
-        editor.Undo();
-        Assert.Equal(["abd", ""], Texts(editor));
-        editor.Undo();
-        Assert.Equal(["abd"], Texts(editor));
-        editor.Undo();
-        Assert.Equal(["ab"], Texts(editor));
-        editor.Undo();
-        Assert.Equal(["abc"], Texts(editor));
-        editor.Undo();
-        Assert.Equal([""], Texts(editor));
+        string[][] steps = [["abd", ""], ["abd"], ["ab"], ["abc"], [""]];
+        foreach (var expected in steps)
+        {
+            editor.Undo();
+            Assert.Equal(expected, Texts(editor));
+        }
         Assert.False(editor.CanUndo);
 
         editor.Redo();

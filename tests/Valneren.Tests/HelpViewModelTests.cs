@@ -68,15 +68,4 @@ public sealed class HelpViewModelTests : IDisposable
             return Task.FromResult(Accept);
         }
     }
-
-    private sealed class FixedMachine : IMachineIdProvider
-    {
-        public string GetHwId() => "HW-TEST";
-    }
-
-    private sealed class SilentServer : IServerChallengeClient
-    {
-        public Task<ChallengeResponse> ChallengeAsync(string hwId, string licenseKey, string product, string version,
-            string nonce, CancellationToken ct) => throw new InvalidOperationException();
-    }
 }

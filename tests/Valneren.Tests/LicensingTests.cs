@@ -86,11 +86,6 @@ public sealed class LicensingTests : IDisposable
         Assert.Null(_server.LastKey);
     }
 
-    private sealed class FixedMachine : IMachineIdProvider
-    {
-        public string GetHwId() => "HW-TEST";
-    }
-
     /// <summary>A licence server that answers every challenge with a refusal.</summary>
     private sealed class RefusingServer : IServerChallengeClient
     {

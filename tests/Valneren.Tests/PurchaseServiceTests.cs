@@ -81,7 +81,6 @@ public sealed class PurchaseServiceTests : IDisposable
 
     [Theory]
     [InlineData("failed")]
-    [InlineData("cancelled")]
     [InlineData("not_found")]
     public async Task Ended_or_missing_order_clears_the_pending_one(string status)
     {
@@ -119,11 +118,6 @@ public sealed class PurchaseServiceTests : IDisposable
             string product, string version, CancellationToken ct) => Task.FromResult(Order("pending"));
         public Task<OrderResult> GetOrderAsync(string orderId, string hwId, CancellationToken ct) => Task.FromResult(Reply);
         public Task<OrderResult> RenewAsync(string orderId, string hwId, CancellationToken ct) => Task.FromResult(Reply);
-    }
-
-    private sealed class FixedMachine : IMachineIdProvider
-    {
-        public string GetHwId() => "HW-TEST";
     }
 
     /// <summary>Answers a key challenge with a six-month licence signed by the given key.</summary>

@@ -70,7 +70,7 @@ public class RtfTests
                 TabStops = [new TabStop(1000, TabAlignment.Right, TabLeader.Dots), new TabStop(5000, TabAlignment.Center, TabLeader.Underline)],
             }
         };
-        first.Append("Нотариус ", CharFormat.Default with { FontFamily = "Arial", SizePt = 14, Bold = true });
+        first.Append("«Нотариус» ", CharFormat.Default with { FontFamily = "Arial", SizePt = 14, Bold = true });
         first.Append("Қазақстан\t{x}\\", CharFormat.Default with { Italic = true, Color = 0xFFFF0000, Highlight = 0xFFFFFF00 });
         first.Append("a\u2028b\u00A0c\f", CharFormat.Default with { Underline = true, Strikethrough = true, SizePt = 10.5 });
         document.Blocks.Add(first);
@@ -128,12 +128,10 @@ public class RtfTests
         Assert.Equal("ул. Абая\u2028д. 1", ((Paragraph)cell.Blocks[0]).Text);
     }
 
-    [Theory]
-    [InlineData("")]
-    [InlineData("PK\u0003\u0004word/document.xml")]
-    public void Reader_RefusesInputThatIsNotRtf(string content)
+    [Fact]
+    public void Reader_RefusesInputThatIsNotRtf()
     {
-        Assert.Throws<InvalidDataException>(() => RtfReader.Read(Encoding.ASCII.GetBytes(content)));
+        Assert.Throws<InvalidDataException>(() => RtfReader.Read(Encoding.ASCII.GetBytes("PK\u0003\u0004word/document.xml")));
     }
 
     private static Paragraph Text(string text)

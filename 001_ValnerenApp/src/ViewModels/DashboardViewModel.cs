@@ -97,7 +97,11 @@ public sealed partial class DashboardViewModel : ObservableObject
         RangeText = $"{PeriodTitle} · {(to == from.AddDays(1) ? from.ToString("dd.MM.yyyy") : $"{from:dd.MM.yyyy} — {to.AddDays(-1):dd.MM.yyyy}")}";
 
         // --- Статус лицензии на дашборде ---
-        (LicenseStatusText, LicenseStatusColor) = _license.EvaluateOnStartup().Status switch
+        (LicenseStatusText, LicenseStatusColor) = LicenseBadge(_license.EvaluateOnStartup().Status);
+    }
+
+    /// <summary>Надпись и цвет статуса лицензии; шапка главного окна показывает их так же.</summary>
+    internal static (string Text, string Color) LicenseBadge(LicenseStatus status) => status switch
         {
             LicenseStatus.Active => ("Активна", "#16A34A"),
             LicenseStatus.Trial => ("Пробный период", "#F59E0B"),
@@ -105,7 +109,6 @@ public sealed partial class DashboardViewModel : ObservableObject
             LicenseStatus.Expired => ("Истекла", "#DC2626"),
             _ => ("—", "#6B7280"),
         };
-    }
 
     private string DescribePeriod(DateTime from)
     {

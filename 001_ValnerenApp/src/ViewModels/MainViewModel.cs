@@ -44,14 +44,7 @@ public sealed partial class MainViewModel : ObservableObject
         var ru = CultureInfo.GetCultureInfo("ru-RU");
         CurrentDateText = DateTime.Today.ToString("dddd, d MMMM yyyy", ru);
         var state = _license.EvaluateOnStartup();
-        (LicenseStatus, LicenseStatusColor) = state.Status switch
-        {
-            Status.Active => ("Активна", "#16A34A"),
-            Status.Trial => ("Пробный период", "#F59E0B"),
-            Status.Locked => ("Заблокирована", "#DC2626"),
-            Status.Expired => ("Истекла", "#DC2626"),
-            _ => ("—", "#6B7280"),
-        };
+        (LicenseStatus, LicenseStatusColor) = DashboardViewModel.LicenseBadge(state.Status);
         // The term: the expiry date of a key, or the trial days left counted as on the licence page.
         var trialDays = state.GraceStartedAt is { } g
             ? Math.Max(0, LicenseManager.GraceDays - (int)(DateTime.UtcNow - g).TotalDays)

@@ -638,6 +638,6 @@ public sealed partial class ScannerViewModel : ObservableObject
     }
 
     /// <summary>Размер файла в КБ или МБ.</summary>
-    private static string FormatSize(long bytes) =>
+    internal static string FormatSize(long bytes) =>
         bytes < 1024 * 1024 ? $"{Math.Max(1, bytes / 1024)} КБ" : $"{bytes / 1024.0 / 1024.0:0.0} МБ";
 }

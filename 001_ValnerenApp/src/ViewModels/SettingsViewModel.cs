@@ -110,7 +110,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         JusticeRu = _regionRepo.Get(JusticeRuKey) ?? string.Empty;
         JusticeKz = _regionRepo.Get(JusticeKzKey) ?? string.Empty;
         StartWithWindows = AutoStart.IsEnabled;
-        CloseToTray = _regionRepo.Get(App.CloseToTrayKey) != "0";
+        CloseToTray = App.CloseToTray();
     }
 
     [RelayCommand]

@@ -14,6 +14,9 @@ public partial class CalendarPage : UserControl
     public CalendarPage()
     {
         InitializeComponent();
-        DataContext = App.Host.Services.GetRequiredService<CalendarViewModel>();
+        var vm = App.Host.Services.GetRequiredService<CalendarViewModel>();
+        DataContext = vm;
+        // The main window keeps the page, so each visit rereads the data.
+        Loaded += (_, _) => vm.RefreshCommand.Execute(null);
     }
 }

@@ -14,6 +14,9 @@ public partial class ClientsPage : UserControl
     public ClientsPage()
     {
         InitializeComponent();
-        DataContext = App.Host.Services.GetRequiredService<ClientsViewModel>();
+        var vm = App.Host.Services.GetRequiredService<ClientsViewModel>();
+        DataContext = vm;
+        // The main window keeps the page, so each visit rereads the data.
+        Loaded += (_, _) => vm.RefreshCommand.Execute(null);
     }
 }

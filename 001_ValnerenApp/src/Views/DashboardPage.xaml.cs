@@ -15,6 +15,9 @@ public partial class DashboardPage : UserControl
     public DashboardPage()
     {
         InitializeComponent();
-        DataContext = App.Host.Services.GetRequiredService<DashboardViewModel>();
+        var vm = App.Host.Services.GetRequiredService<DashboardViewModel>();
+        DataContext = vm;
+        // The main window keeps the page, so each visit rereads the data.
+        Loaded += (_, _) => vm.RefreshCommand.Execute(null);
     }
 }

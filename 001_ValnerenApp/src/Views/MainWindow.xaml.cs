@@ -2,7 +2,8 @@
  * The program's main window: a side menu of every PageKind and «Справка», a header with today's
  * date and the licence status and term, an update banner, and the page of the current PageKind.
  * The view model comes from the service container; whenever its CurrentPage changes (it follows
- * NavigationStore), CreatePage makes a fresh page for the host, so each visit shows fresh data.
+ * NavigationStore), the host shows that section's page, made by CreatePage on the first visit and
+ * kept; the dashboard, clients and calendar pages reread their data each time they are shown.
  * Closing only hides the window to the tray, unless the program is exiting or closing to the tray
  * is turned off.
  */
@@ -34,8 +35,6 @@ public partial class MainWindow : Window
         };
         ShowPage();
 
-        // The background licence refresh may change the status while the window is away.
-        Activated += (_, _) => _vm.RefreshHeader();
         Closing += OnClosing;
     }
 
@@ -54,7 +53,18 @@ public partial class MainWindow : Window
         _ => null,
     };
 
-    private void ShowPage() => PageHost.Content = CreatePage(_vm.CurrentPage);
+    /// <summary>
+    /// One page per section for the whole run, so its view model and database connections are
+    /// made once; pages reread their data when they are shown again.
+    /// </summary>
+    private readonly Dictionary<PageKind, object?> _pages = new();
+
+    private void ShowPage()
+    {
+        if (!_pages.TryGetValue(_vm.CurrentPage, out var page))
+            _pages[_vm.CurrentPage] = page = CreatePage(_vm.CurrentPage);
+        PageHost.Content = page;
+    }
 
     /// <summary>Открывает календарь (щелчок по напоминанию в трее).</summary>
     public void OpenCalendar() => _vm.Navigate(PageKind.Calendar);

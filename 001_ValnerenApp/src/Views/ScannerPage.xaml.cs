@@ -88,17 +88,13 @@ public partial class ScannerPage : UserControl
         {
             var result = await PdfCompressor.CompressAsync(path, targetBytes, GrayBox.IsChecked == true,
                 progress, _compressCancel.Token);
+            var sizes = result.OutputPath is null
+                ? ScannerViewModel.FormatSize(result.OriginalBytes)
+                : $"{ScannerViewModel.FormatSize(result.OriginalBytes)} → {ScannerViewModel.FormatSize(result.ResultBytes)}";
             CompressStatus.Text = result.OutputPath is null
                 ? result.Message
-                : $"{result.Message} {FormatSize(result.OriginalBytes)} → {FormatSize(result.ResultBytes)}. Файл: {result.OutputPath}";
-            PdfHistory.Add(new PdfHistoryEntry(
-                DateTime.Now,
-                Path.GetFileName(path),
-                result.Message,
-                result.OutputPath is null
-                    ? FormatSize(result.OriginalBytes)
-                    : $"{FormatSize(result.OriginalBytes)} → {FormatSize(result.ResultBytes)}",
-                result.OutputPath));
+                : $"{result.Message} {sizes}. Файл: {result.OutputPath}";
+            PdfHistory.Add(new PdfHistoryEntry(DateTime.Now, Path.GetFileName(path), result.Message, sizes, result.OutputPath));
             PdfHistoryList.ItemsSource = PdfHistory.Load();
         }
         catch (OperationCanceledException)
@@ -150,8 +146,4 @@ public partial class ScannerPage : UserControl
             CompressStatus.Text = "Не удалось открыть файл: " + ex.Message;
         }
     }
-
-    /// <summary>Размер файла в КБ или МБ.</summary>
-    private static string FormatSize(long bytes) =>
-        bytes < 1024 * 1024 ? $"{Math.Max(1, bytes / 1024)} КБ" : $"{bytes / 1024.0 / 1024.0:0.0} МБ";
 }

@@ -4,7 +4,6 @@
  * in the text box, where a new folder name can also be typed (SaveTemplate creates it). Pick
  * returns the box's text relative to the root ("" for the root itself), or null on cancel.
  */
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -104,7 +104,7 @@ public sealed class MigrationRunner
             backup_path TEXT NOT NULL DEFAULT '',
             created_at TEXT NOT NULL,
             updated_at TEXT NOT NULL);
-        INSERT OR IGNORE INTO settings (id, created_at, updated_at)
+        INSERT INTO settings (id, created_at, updated_at)
             VALUES (1, strftime('%Y-%m-%dT%H:%M:%fZ', 'now'), strftime('%Y-%m-%dT%H:%M:%fZ', 'now'));
 
         CREATE TABLE license (
@@ -119,7 +119,7 @@ public sealed class MigrationRunner
             server_signature BLOB,
             last_seen_at TEXT,
             last_challenge_at TEXT);
-        INSERT OR IGNORE INTO license (id) VALUES (1);
+        INSERT INTO license (id) VALUES (1);
 
         CREATE TABLE region_settings (
             key TEXT PRIMARY KEY,

@@ -80,9 +80,9 @@ public sealed class Paragraph : Block
     {
         var format = FormatAt(start);
         var pieces = new List<TextRun>();
-        Slice(start, start + length, pieces, before: true);
+        Slice(0, start, pieces);
         pieces.Add(new TextRun(text, format));
-        Slice(start, start + length, pieces, before: false);
+        Slice(start + length, int.MaxValue, pieces);
         SetRuns(pieces, format);
     }
 
@@ -97,31 +97,26 @@ public sealed class Paragraph : Block
         }
 
         var pieces = new List<TextRun>();
-        Slice(start, start, pieces, before: true);
-        var runStart = 0;
-        foreach (var run in _runs)
-        {
-            var from = Math.Max(start, runStart) - runStart;
-            var to = Math.Min(start + length, runStart + run.Text.Length) - runStart;
-            if (to > from) pieces.Add(new TextRun(run.Text[from..to], transform(run.Format)));
-            runStart += run.Text.Length;
-        }
-        Slice(start + length, start + length, pieces, before: false);
+        Slice(0, start, pieces);
+        Slice(start, start + length, pieces, transform);
+        Slice(start + length, int.MaxValue, pieces);
         SetRuns(pieces, FormatAt(0));
     }
 
-    /// <summary>Adds the parts of the runs before <paramref name="start"/> or after <paramref name="end"/>.</summary>
-    private void Slice(int start, int end, List<TextRun> pieces, bool before)
+    /// <summary>
+    /// Adds the parts of the runs that fall in [<paramref name="from"/>, <paramref name="to"/>),
+    /// with their formats passed through <paramref name="transform"/> when one is given.
+    /// </summary>
+    private void Slice(int from, int to, List<TextRun> pieces, Func<CharFormat, CharFormat>? transform = null)
     {
         var runStart = 0;
         foreach (var run in _runs)
         {
-            var runEnd = runStart + run.Text.Length;
-            if (before && runStart < start)
-                pieces.Add(run with { Text = run.Text[..(Math.Min(runEnd, start) - runStart)] });
-            else if (!before && runEnd > end)
-                pieces.Add(run with { Text = run.Text[(Math.Max(runStart, end) - runStart)..] });
-            runStart = runEnd;
+            var start = Math.Clamp(from - runStart, 0, run.Text.Length);
+            var end = Math.Clamp(to - runStart, 0, run.Text.Length);
+            if (end > start)
+                pieces.Add(new TextRun(run.Text[start..end], transform is null ? run.Format : transform(run.Format)));
+            runStart += run.Text.Length;
         }
     }
 
