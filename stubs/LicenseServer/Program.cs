@@ -4,10 +4,11 @@
  * read, but its licence part always refuses: key activation and trial sync are refused, and the
  * AI template helper treats every key as unknown. Its billing part lists plans, creates QR orders,
  * reports them still pending and renews their QR, but never reports an order paid. Bug reports are
- * appended to the file named at start (setting BugReportFile), and the latest version for the
- * update check is the setting LatestVersion.
+ * appended to the file named at start (setting BugReportFile). The update check gets the version
+ * in the setting LatestVersion and the download link in DownloadUrl (default: this stand-in's own
+ * address, whose root page answers with a short text).
  *
- *   dotnet run --project stubs/LicenseServer -- --urls http://127.0.0.1:5080 [--LatestVersion 1.2.0]
+ *   dotnet run --project stubs/LicenseServer -- --urls http://127.0.0.1:5080 [--LatestVersion 1.2.0] [--DownloadUrl https://…]
  */
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -75,7 +76,9 @@ app.MapPost("/v1/bugreport", (BugReportRequest r) =>
     return Results.Ok(new { ok = true });
 });
 
-app.MapGet("/v1/latest", () => new LatestReply(latest, "", ""));
+app.MapGet("/v1/latest", (HttpRequest req) =>
+    new LatestReply(latest, "", app.Configuration["DownloadUrl"] ?? $"{req.Scheme}://{req.Host}/"));
+app.MapGet("/", () => $"Стенд сервера лицензий. Последняя версия: {latest}.");
 
 app.Run();
 
