@@ -1,7 +1,7 @@
 /*
  * The appointment calendar's view model over a real database: an appointment saved for another
  * day is stored with its client and reminder and the calendar moves to that day; a loaded
- * appointment fills the card and can be deleted.
+ * appointment fills the card and can be deleted; a reread on show picks up a client added or changed since.
  */
 using Valneren.App.ViewModels;
 using Valneren.Core.Calendar;
@@ -74,5 +74,22 @@ public sealed class CalendarViewModelTests : IDisposable
         Assert.Empty(vm.DayItems);
         Assert.Null(vm.Selected);
         Assert.Empty(_appointments.GetRange(start.Date, start.Date.AddDays(1)));
+    }
+
+    [Fact]
+    public void Refresh_offers_a_client_added_since_and_keeps_the_chosen_one_by_id()
+    {
+        var vm = new CalendarViewModel(_appointments, _clients);
+        vm.Client = vm.ClientChoices[0];
+        _clients.Update(vm.Client with { Phone = "+77010000000" });
+        var id = _clients.Add(new Client(0, "850505400028", "", "Ахметов", "Ерлан", "", "", "1985-05-05", "", "", "", "",
+            DateTime.UtcNow, DateTime.UtcNow));
+        _appointments.Add(new Appointment(0, id, null, DateTime.Today.AddHours(11), 30, "", "planned", "Сделка", 15));
+
+        vm.RefreshCommand.Execute(null);
+
+        Assert.Equal(2, vm.ClientChoices.Count);
+        Assert.Equal("Сделка · Ахметов Ерлан", Assert.Single(vm.DayItems).Subject);
+        Assert.Equal("+77010000000", vm.Client?.Phone);
     }
 }

@@ -1,6 +1,6 @@
 /*
- * Loads every client once, then reads the selected day's appointments into rows whose client name
- * is looked up in that cached list. Selecting a row copies its fields into the card, and clearing
+ * Rereads every client, then the selected day's appointments into rows whose client name is looked
+ * up in that list. Selecting a row copies its fields into the card, and clearing
  * the selection resets the card to defaults on the selected day. Saving parses the card's text
  * fields with fallbacks, adds or updates the record, moves to the saved date, rereads the list and
  * clears the card. Changing the date always rereads the list, and the card's date follows it only
@@ -74,9 +74,6 @@ public sealed partial class CalendarViewModel : ObservableObject
     {
         _appointments = appointments;
         _clients = clients;
-        // ClientChoices is filled only here, and before the first Refresh, because ClientNameOf
-        // looks names up in it.
-        ClientChoices = new ObservableCollection<Client>(_clients.GetAll());
         Refresh();
     }
 
@@ -87,6 +84,11 @@ public sealed partial class CalendarViewModel : ObservableObject
         // The day is read from its midnight up to the next midnight.
         var from = SelectedDate.Date;
         var to = from.AddDays(1);
+        // Clients are reread first, because ClientNameOf looks names up in them; a client added
+        // since is offered, and the chosen one is kept by its id.
+        var chosenId = Client?.Id;
+        ClientChoices = new ObservableCollection<Client>(_clients.GetAll());
+        Client = ClientChoices.FirstOrDefault(c => c.Id == chosenId);
         DayItems = new ObservableCollection<AppointmentRow>(
             _appointments.GetRange(from, to).Select(a => new AppointmentRow(a, ClientNameOf(a.ClientId))));
     }

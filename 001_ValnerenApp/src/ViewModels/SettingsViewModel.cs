@@ -5,7 +5,8 @@
  * Save command writes the edits back to both stores and to AutoStart. The CommunityToolkit
  * generators turn each underscored field into a notifying property and each [RelayCommand] method
  * into a command.
- * Loading happens once, in the constructor, and nothing here reloads afterwards.
+ * Loading happens in the constructor and again each time a view showing it (NotaryView,
+ * RegionPage) is loaded, so Save writes back the stored values as they were shown.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -87,7 +88,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         Load();
     }
 
-    private void Load()
+    public void Load()
     {
         var s = _settings.Get();
         FullName = s.FullName;

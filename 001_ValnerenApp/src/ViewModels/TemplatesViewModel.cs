@@ -50,6 +50,9 @@ public sealed partial class TemplatesViewModel : ObservableObject
         Refresh();
     }
 
+    /// <summary>Перечитать папку библиотеки из настроек: её могли сменить на вкладке «Нотариус».</summary>
+    public void ReloadFolderPath() => FolderPath = _settings.Get().TemplatesPath;
+
     /// <summary>Выбранный шаблон как байты .rtf — для быстрого перехода к созданию документа.</summary>
     public byte[]? ReadSelectedTemplateBytes() =>
         Selected is null || !File.Exists(Selected.FullPath) ? null : File.ReadAllBytes(Selected.FullPath);

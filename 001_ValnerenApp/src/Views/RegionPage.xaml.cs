@@ -1,6 +1,7 @@
 /*
  * The «Регион» page: the region, town and justice-office fields of SettingsViewModel with its Save,
- * so edits made here are stored. The view model comes from the service container.
+ * so edits made here are stored. The view model comes from the service container and loads the
+ * stored values again each time the page is shown.
  */
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,6 +14,8 @@ public partial class RegionPage : UserControl
     public RegionPage()
     {
         InitializeComponent();
-        DataContext = App.Host.Services.GetRequiredService<SettingsViewModel>();
+        var vm = App.Host.Services.GetRequiredService<SettingsViewModel>();
+        DataContext = vm;
+        Loaded += (_, _) => vm.Load();
     }
 }

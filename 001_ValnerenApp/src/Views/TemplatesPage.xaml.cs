@@ -49,6 +49,8 @@ public partial class TemplatesPage : UserControl
         // the view model is not registered.
         _vm = App.Host.Services.GetRequiredService<TemplatesViewModel>();
         DataContext = _vm;
+        // The folder is one setting with the «Нотариус» tab, so it is reread each time the tab is shown.
+        Loaded += (_, _) => _vm.ReloadFolderPath();
     }
 
     private void LibraryTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object?> e)
