@@ -46,7 +46,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
         _settings = settings;
         // Only the stored path is loaded here, and Refresh reads existing records without touching
         // the disk; files are read only by Scan.
-        FolderPath = _settings.Get().TemplatesPath;
+        ReloadFolderPath();
         Refresh();
     }
 
