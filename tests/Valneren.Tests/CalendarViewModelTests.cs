@@ -1,7 +1,8 @@
 /*
  * The appointment calendar's view model over a real database: an appointment saved for another
- * day is stored with its client and reminder and the calendar moves to that day; a loaded
- * appointment fills the card and can be deleted; a reread on show picks up a client added or changed since.
+ * day is stored with its client and reminder and the calendar moves to that day (a bare number
+ * in the time field is an hour); a loaded appointment fills the card and can be deleted; a reread
+ * on show picks up a client added or changed since.
  */
 using Valneren.App.ViewModels;
 using Valneren.Core.Calendar;
@@ -55,6 +56,11 @@ public sealed class CalendarViewModelTests : IDisposable
         Assert.Equal((day.AddHours(10.5), 45, (int?)null), (stored.StartAt, stored.DurationMin, stored.RemindBeforeMin));
         // The card is back to a new appointment on the shown day.
         Assert.Equal((day, "09:00", "15", (Client?)null), (vm.EventDate, vm.StartTimeText, vm.RemindText, vm.Client));
+
+        // A bare number in the time field is an hour of that day.
+        vm.StartTimeText = "16";
+        vm.SaveAppointmentCommand.Execute(null);
+        Assert.Equal([day.AddHours(10.5), day.AddHours(16)], _appointments.GetRange(day, day.AddDays(1)).Select(a => a.StartAt));
     }
 
     [Fact]

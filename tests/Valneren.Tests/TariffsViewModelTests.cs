@@ -1,7 +1,7 @@
 /*
  * The tariffs page's view model (linked from the App) over a database made by MigrationRunner:
- * an amount typed with a thousands space is stored as its number, and a tariff without a code is
- * refused with the page's message.
+ * an amount typed with a thousands space or a decimal comma is stored as its number, and a tariff
+ * without a code is refused with the page's message.
  */
 using Valneren.App.ViewModels;
 using Valneren.Core.Tariffs;
@@ -37,6 +37,12 @@ public sealed class TariffsViewModelTests : IDisposable
         var saved = Assert.Single(_tariffs.GetAll());
         Assert.Equal(("3.2.2", 1500.50m, true), (saved.Code, saved.BaseAmount, saved.IsCustom));
         Assert.Single(vm.Items);
+
+        // A comma is the decimal separator, as typed in a Russian locale.
+        vm.Code = "3.2.3";
+        vm.AmountText = "2 000,75";
+        vm.SaveTariffCommand.Execute(null);
+        Assert.Equal(2000.75m, _tariffs.GetAll().Single(t => t.Code == "3.2.3").BaseAmount);
     }
 
     [Fact]

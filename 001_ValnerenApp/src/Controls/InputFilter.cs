@@ -1,6 +1,6 @@
 /*
- * Restricts a UIElement to the characters listed in AllowedChars. A non-empty value attaches a
- * typing handler and a paste handler, and null or empty detaches both. Typed text with any
+ * Restricts a UIElement to the characters listed in AllowedChars. A non-empty value attaches
+ * typing handlers (text and the space key) and a paste handler, and null or empty detaches them. Typed text with any
  * unlisted character is rejected whole, while pasted text is cut down to its allowed characters.
  */
 using System.Windows;
@@ -30,12 +30,14 @@ public static class InputFilter
         }
 
         element.PreviewTextInput -= OnPreviewTextInput;
+        element.PreviewKeyDown -= OnPreviewKeyDown;
         DataObject.RemovePastingHandler(element, OnPasting);
 
         // An empty string counts as no filter, so the handlers stay detached.
         if (e.NewValue is string allowed && allowed.Length > 0)
         {
             element.PreviewTextInput += OnPreviewTextInput;
+            element.PreviewKeyDown += OnPreviewKeyDown;
             DataObject.AddPastingHandler(element, OnPasting);
         }
     }
@@ -51,6 +53,15 @@ public static class InputFilter
     private static void OnPreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         if (sender is DependencyObject element && !Allowed(element, e.Text))
+        {
+            e.Handled = true;
+        }
+    }
+
+    // A TextBox raises no PreviewTextInput for the space key, so a space is checked on the key.
+    private static void OnPreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Space && sender is DependencyObject element && !Allowed(element, " "))
         {
             e.Handled = true;
         }

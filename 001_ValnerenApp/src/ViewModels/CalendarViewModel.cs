@@ -123,8 +123,10 @@ public sealed partial class CalendarViewModel : ObservableObject
     {
         // Text such as "abc", "0" or "-5" becomes 30 minutes, while "45" stays 45.
         int duration = int.TryParse(DurationText, out var d) && d > 0 ? d : 30;
-        // "9:30" parses to 9 h 30 min, and text that cannot be parsed falls back to 09:00.
-        TimeSpan start = TimeSpan.TryParse(StartTimeText, out var t) ? t : new TimeSpan(9, 0, 0);
+        // "9:30" parses to 9 h 30 min, a bare number such as "16" is an hour ("16:00"; TryParse alone
+        // reads it as days), and text that cannot be parsed falls back to 09:00.
+        var startText = int.TryParse(StartTimeText, out _) ? StartTimeText.Trim() + ":00" : StartTimeText;
+        TimeSpan start = TimeSpan.TryParse(startText, out var t) ? t : new TimeSpan(9, 0, 0);
         var eventDate = (EventDate ?? SelectedDate).Date;
         var startAt = eventDate.Add(start);
 

@@ -514,8 +514,9 @@ public sealed partial class DocumentsViewModel : ObservableObject
     private Client? SaveOneSlot(Client? selected, string typed, ref bool created)
     {
         var text = typed?.Trim();
-        // Blank text leaves the slot's current selection as it is.
-        if (string.IsNullOrEmpty(text)) return selected;
+        // Blank text empties the slot even when a client was selected, as EffectiveClient renders
+        // it.
+        if (string.IsNullOrEmpty(text)) return null;
         if (selected != null && string.Equals(text, selected.DisplayName, StringComparison.Ordinal))
             return selected;
         // A case-insensitive name match reuses an existing card: "ivanov ivan" picks the client

@@ -93,11 +93,11 @@ public sealed partial class TariffsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Spaces are removed first, so "1 500.50" parses to 1500.50. Text that cannot be parsed saves
-    /// as 0.
+    /// Spaces are removed first and a comma is read as the decimal point, so "1 500.50" and
+    /// "1 500,50" parse to 1500.50. Text that cannot be parsed saves as 0.
     /// </summary>
     private decimal ParseAmount()
-        => decimal.TryParse(AmountText.Replace(" ", ""),
+        => decimal.TryParse(AmountText.Replace(" ", "").Replace(',', '.'),
                             System.Globalization.NumberStyles.Number,
                             System.Globalization.CultureInfo.InvariantCulture,
                             out var value) ? value : 0m;

@@ -83,10 +83,12 @@ public partial class DocumentsPage : UserControl
 
         try
         {
-            // The view model switches to a new draft before parsing; the catch below only reports
-            // a parse failure.
+            // The template is parsed before the view model switches to a new draft, so a parse
+            // failure, reported by the catch below, leaves the open document and its record as
+            // they were.
+            var document = RtfReader.Read(bytes);
             _vm.BeginNewDocument();
-            DocEditor.Document = RtfReader.Read(bytes);
+            DocEditor.Document = document;
             _vm.Status = $"Шаблон загружен, страниц: {Editor.PageCount}. " +
                          "Заполните параметры и нажмите «Заполнить».";
         }
