@@ -1,7 +1,8 @@
 /*
  * Tests of the editor's document model through DOCX: a document written by DocxWriter and read
  * back by DocxReader keeps its text, character and paragraph formats, tab stops, page margins
- * and table cell edges, which are measured from the page margin as layout measures them.
+ * and table cell edges, which are measured from the page margin as layout measures them; the
+ * text of content controls, inline and around paragraphs, is read.
  */
 using System.IO.Compression;
 using System.Xml.Linq;
@@ -76,5 +77,25 @@ public class EditorModelTests
         using var part = zip.GetEntry("word/document.xml")!.Open();
         var widths = XDocument.Load(part).Descendants(W + "gridCol").Select(col => (int)col.Attribute(W + "w")!);
         Assert.Equal([2000, 3000], widths);
+    }
+
+    [Fact]
+    public void Docx_content_controls_keep_their_text()
+    {
+        XElement Run(string text) => new(W + "r", new XElement(W + "t", text));
+        XElement Control(params object[] content) =>
+            new(W + "sdt", new XElement(W + "sdtPr", new XElement(W + "alias", new XAttribute(W + "val", "Дата"))),
+                new XElement(W + "sdtContent", content));
+        var body = new XElement(W + "body",
+            new XElement(W + "p", Run("Дата: "), Control(Run("15.05.2026"))),
+            Control(new XElement(W + "p", Run("Подпись"))));
+        using var stream = new MemoryStream();
+        using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true))
+        using (var part = zip.CreateEntry("word/document.xml").Open())
+            new XDocument(new XElement(W + "document", new XAttribute(XNamespace.Xmlns + "w", W), body)).Save(part);
+
+        var read = DocxReader.Read(stream.ToArray());
+
+        Assert.Equal(["Дата: 15.05.2026", "Подпись"], read.Blocks.Select(block => Assert.IsType<Paragraph>(block).Text));
     }
 }

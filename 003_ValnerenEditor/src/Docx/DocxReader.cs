@@ -55,8 +55,9 @@ public static class DocxReader
 	}
 
 	/// <summary>
-	/// Only w:p and w:tbl children become blocks, appended to target in order; other block-level
-	/// elements, such as sectPr or bookmarks, are skipped.
+	/// Only w:p and w:tbl children become blocks, appended to target in order, with those inside a
+	/// content control's w:sdtContent; other block-level elements, such as sectPr or bookmarks, are
+	/// skipped.
 	/// </summary>
 	private static void ReadBlocks(XElement container, List<Block> target)
 	{
@@ -64,6 +65,7 @@ public static class DocxReader
 		{
 			if (element.Name == W + "p") target.Add(ReadParagraph(element));
 			else if (element.Name == W + "tbl") target.Add(ReadTable(element));
+			else if (element.Name == W + "sdt" && element.Element(W + "sdtContent") is { } content) ReadBlocks(content, target);
 		}
 	}
 
@@ -84,7 +86,7 @@ public static class DocxReader
 			if (element.Name == W + "r") yield return element;
 			else if (element.Name == W + "hyperlink" || element.Name == W + "fldSimple"
 				|| element.Name == W + "ins" || element.Name == W + "smartTag"
-				|| element.Name == W + "sdtContent")
+				|| element.Name == W + "sdt" || element.Name == W + "sdtContent")
 			{
 				foreach (XElement run in EnumerateRuns(element)) yield return run;
 			}
