@@ -214,6 +214,7 @@ public sealed class EditorController
         Anchor = new DocumentPosition(0, 0);
         Caret = _outline.End;
         _typingRun = false;
+        PendingCharFormat = null;
     }
 
     /// <summary>

@@ -436,15 +436,30 @@ public sealed class DocumentLayoutEngine
         };
     }
 
-    /// <summary>Высота содержимого ячейки в DIP; учитываются только абзацы.</summary>
+    /// <summary>Высота содержимого ячейки в DIP: абзацы и вложенные таблицы.</summary>
     private double MeasureCell(TableCell cell, double width)
     {
-        // Tables inside the cell contribute no height to this measurement.
+        // A nested table adds each row's height as LayoutRow sets it: its tallest cell or its set
+        // height, with cell widths from the row's edges; a row without cells adds nothing.
         double height = 0;
         foreach (Block block in cell.Blocks)
         {
             if (block is Paragraph paragraph)
                 height += MeasureParagraph(paragraph, width, int.MaxValue);
+            else if (block is Table table)
+                foreach (TableRow row in table.Rows.Where(row => row.Cells.Count > 0))
+                {
+                    double padding = LayoutUnits.ToDip(row.Format.CellPaddingTwips);
+                    double start = LayoutUnits.ToDip(row.Format.LeftTwips);
+                    double rowHeight = LayoutUnits.ToDip(row.Format.HeightTwips);
+                    foreach (TableCell nested in row.Cells)
+                    {
+                        double edge = LayoutUnits.ToDip(nested.Format.RightEdgeTwips);
+                        rowHeight = Math.Max(rowHeight, MeasureCell(nested, Math.Max(1, edge - start - padding * 2)));
+                        start = edge;
+                    }
+                    height += rowHeight;
+                }
         }
 
         return height;
