@@ -1,7 +1,8 @@
 /*
  * Restricts a UIElement to the characters listed in AllowedChars. A non-empty value attaches
- * typing handlers (text and the space key) and a paste handler, and null or empty detaches them. Typed text with any
- * unlisted character is rejected whole, while pasted text is cut down to its allowed characters.
+ * typing handlers (text and the space key) and a paste handler, and null or empty detaches them.
+ * Typed text with any unlisted character is rejected whole, while pasted text is cut down to its
+ * allowed characters.
  */
 using System.Windows;
 using System.Windows.Controls;
