@@ -1,5 +1,5 @@
 /*
- * Tests of the editing engine (EditorController, linked from 005 without WPF): typing, Enter,
+ * Tests of the editing engine (EditorController, linked from Valneren.Editor without WPF): typing, Enter,
  * Backspace, character formatting of a selection, undo and redo steps, and moving between table
  * cells with Tab and Shift+Tab.
  */
