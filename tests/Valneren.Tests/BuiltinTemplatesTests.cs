@@ -1,5 +1,5 @@
 /*
- * Tests of the built-in templates that the App embeds (001 src/Templates/Builtin, read here from the
+ * Tests of the built-in templates that the App embeds (Valneren.App/Templates/Builtin, read here from the
  * files on disk): each one reads with RtfReader, lies in a document-type folder, carries the
  * registry number and uses no [[…]] token outside PlaceholderCatalog apart from the blank [[___]].
  */
@@ -15,7 +15,7 @@ public class BuiltinTemplatesTests
 {
     /// <summary>The templates folder of the App, found from this source file's place in the tree.</summary>
     internal static string Folder([CallerFilePath] string source = "") =>
-        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "001_ValnerenApp", "src", "Templates", "Builtin"));
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "Valneren.App", "Templates", "Builtin"));
 
     [Fact]
     public void EveryBuiltinTemplate_Reads_AndUsesOnlyCatalogTokens()
