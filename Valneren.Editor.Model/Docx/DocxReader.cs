@@ -106,9 +106,9 @@ public static class DocxReader
 			// A br of type page becomes a form feed; other br types and every cr become U+2028
 			// line separators; other children such as rPr add no text.
 			if (part.Name == W + "t") text.Append(part.Value);
-			else if (part.Name == W + "tab") text.Append('\t');
+			else if (part.Name == W + "tab") text.Append(DocumentChars.Tab);
 			else if (part.Name == W + "br" || part.Name == W + "cr")
-				text.Append(part.Attribute(W + "type")?.Value == "page" ? '\f' : '\u2028');
+				text.Append(part.Attribute(W + "type")?.Value == "page" ? DocumentChars.PageBreak : DocumentChars.LineBreak);
 			else if (part.Name == W + "noBreakHyphen") text.Append('-');
 		}
 		paragraph.Append(text.ToString(), format);

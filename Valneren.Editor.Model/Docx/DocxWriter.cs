@@ -339,7 +339,7 @@ public static class DocxWriter
         {
             switch (character)
             {
-                case '\t':
+                case DocumentChars.Tab:
                     FlushText(run, pending);
                     run.Add(new XElement(W + "tab"));
                     break;
