@@ -213,19 +213,19 @@ public static class DocxReader
 	private static CharFormat ReadCharFormat(XElement? rPr)
 	{
 		// Any property missing from rPr keeps its value from CharFormat.Default.
-		CharFormat result = CharFormat.Default;
-		if (rPr is null) return result;
+		CharFormat defaults = CharFormat.Default;
+		if (rPr is null) return defaults;
 
 		XElement? fonts = rPr.Element(W + "rFonts");
 		// The family comes from ascii first, then hAnsi, then the default family.
 		string family = fonts?.Attribute(W + "ascii")?.Value
 			?? fonts?.Attribute(W + "hAnsi")?.Value
-			?? result.FontFamily;
+			?? defaults.FontFamily;
 
 		// sz is measured in half-points, so 21 gives 10.5 pt; if an sz element has an unreadable
 		// val, the fallback of 24 gives 12 pt.
 		double size = rPr.Element(W + "sz") is null
-			? result.SizePt
+			? defaults.SizePt
 			: Int(rPr.Element(W + "sz"), W + "val", 24) / 2.0;
 
 		// A colour of auto or a malformed colour keeps the default; Highlight is taken from the
@@ -241,7 +241,7 @@ public static class DocxReader
 			AllCaps = IsOn(rPr.Element(W + "caps")),
 			SmallCaps = IsOn(rPr.Element(W + "smallCaps")),
 			Color = ReadColor(rPr.Element(W + "color")?.Attribute(W + "val")?.Value)
-				?? result.Color,
+				?? defaults.Color,
 			Highlight = ReadColor(rPr.Element(W + "shd")?.Attribute(W + "fill")?.Value),
 		};
 	}
