@@ -28,7 +28,7 @@ public static class AiTemplateAssistant
     /// </summary>
     private static readonly Regex TwelveDigits = new(@"(?<!\d)\d{12}(?!\d)", RegexOptions.Compiled);
 
-    /// <summary>product_overview.md п.7.4: 12 цифр подряд — вероятный ИИН; требуем подтверждения.</summary>
+    /// <summary>12 цифр подряд — вероятный ИИН; требуем подтверждения.</summary>
     public static bool LooksLikeIin(string? text)
         => !string.IsNullOrEmpty(text) && TwelveDigits.IsMatch(text);
 

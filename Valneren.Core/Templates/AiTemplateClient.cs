@@ -17,7 +17,6 @@ public sealed record AiTemplateResult(
     bool Ok, string Text, string Error, int Used, int Limit, string Detail = "");
 
 /// Транспорт: вся крипто- и лимитная логика — в AI-API сервера, не здесь.
-/// Контракт — раздел 4.4 спецификации.
 public sealed class HttpAiTemplateClient(string baseUrl = "https://license.valneren.example")
     : IAiTemplateClient
 {
