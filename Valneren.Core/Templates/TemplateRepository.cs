@@ -72,7 +72,7 @@ public sealed class TemplateRepository : ITemplateRepository
         cmd.Parameters.AddWithValue("$placeholders_json", template.PlaceholdersJson);
         // The "o" format keeps full precision and the UTC or offset marker for Read to parse back.
         cmd.Parameters.AddWithValue("$last_scanned_at", template.LastScannedAt.ToString("o"));
-        return Convert.ToInt64(cmd.ExecuteScalar())!;
+        return Convert.ToInt64(cmd.ExecuteScalar());
     }
     /// <summary>
     /// Only the path and naming columns change; placeholders and scan time stay as they were. An
