@@ -114,7 +114,7 @@ public sealed class TemplateRepository : ITemplateRepository
     /// Ordinals must match the SELECT column order in Get and GetAll. GetString throws on NULL.
     /// DateTime.Parse turns a value ending in Z into local time with Kind Local.
     /// </summary>
-    private static Template Read(Microsoft.Data.Sqlite.SqliteDataReader r) => new(
+    private static Template Read(SqliteDataReader r) => new(
         r.GetInt64(0),
         r.GetString(1),
         r.GetString(2),
