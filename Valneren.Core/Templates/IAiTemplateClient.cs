@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace Valneren.Core.Templates
 {
     /// <summary>
-    /// Klient serwisu AI: konwersja plain-text na szablon z wypełnieniami.
+    /// Клиент ИИ-сервиса: преобразование простого текста в шаблон с полями для заполнения.
     /// </summary>
     public interface IAiTemplateClient
     {

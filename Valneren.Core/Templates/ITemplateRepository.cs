@@ -7,7 +7,7 @@ using System.Collections.Generic;
 namespace Valneren.Core.Templates
 {
     /// <summary>
-    /// Magazyn szablonów notarialnych.
+    /// Хранилище нотариальных шаблонов.
     /// </summary>
     public interface ITemplateRepository
     {
