@@ -9,27 +9,27 @@ using System.Text;
 
 namespace Valneren.Editor.Rtf;
 
-/// <summary>Token atômico do RTF produzido por <see cref="RtfLexer"/>.</summary>
+/// <summary>Атомарный токен RTF, выдаваемый <see cref="RtfLexer"/>.</summary>
 internal readonly struct RtfToken
 {
-    /// <summary>Tipo do token.</summary>
+    /// <summary>Тип токена.</summary>
     public RtfTokenType Type { get; init; }
-    /// <summary>Nome da palavra de controle (apenas <see cref="RtfTokenType.ControlWord"/>).</summary>
+    /// <summary>Имя управляющего слова (только <see cref="RtfTokenType.ControlWord"/>).</summary>
     public string? Word { get; init; }
     /// <summary>
     /// Holds 0 when the control word has no digits, so read it together with HasParam.
     /// </summary>
     public int Param { get; init; }
     public bool HasParam { get; init; }
-    /// <summary>Valor do caractere para <see cref="RtfTokenType.HexByte"/> ou o símbolo raw para <see cref="RtfTokenType.ControlSymbol"/>.</summary>
+    /// <summary>Значение байта для <see cref="RtfTokenType.HexByte"/> или сам символ для <see cref="RtfTokenType.ControlSymbol"/>.</summary>
     public byte Value { get; init; }
-    /// <summary>Posição inicial do texto em bytes (apenas <see cref="RtfTokenType.Text"/>).</summary>
+    /// <summary>Начало текста в байтах (только <see cref="RtfTokenType.Text"/>).</summary>
     public int Start { get; init; }
-    /// <summary>Comprimento em bytes do texto (apenas <see cref="RtfTokenType.Text"/>).</summary>
+    /// <summary>Длина текста в байтах (только <see cref="RtfTokenType.Text"/>).</summary>
     public int Length { get; init; }
 }
 
-/// <summary>Lexer RTF sobre buffer byte-a-byte (não string UTF-16).</summary>
+/// <summary>Лексер RTF по буферу байт за байтом (не по строке UTF-16).</summary>
 internal sealed class RtfLexer
 {
     private readonly byte[] _data;
@@ -40,10 +40,10 @@ internal sealed class RtfLexer
     /// </summary>
     public RtfLexer(byte[] data) => _data = data;
 
-    /// <summary>Retorna o próximo token, ou <c>false</c> no fim do buffer.</summary>
+    /// <summary>Возвращает следующий токен или <c>false</c> в конце буфера.</summary>
     public bool Read(out RtfToken token)
     {
-        // Ignora \r, \n, \0 excedentes fora do texto (mantém fidelidade).
+        // Skips stray \r, \n and \0 outside the text (keeps fidelity).
         while (_pos < _data.Length && (_data[_pos] == (byte)'\r' || _data[_pos] == (byte)'\n' || _data[_pos] == 0))
             _pos++;
 
@@ -75,7 +75,7 @@ internal sealed class RtfLexer
 
     private RtfToken ReadControl()
     {
-        _pos++; // consome '\'
+        _pos++; // consumes '\'
         // A backslash at the very end yields an empty Text token, so this call still returns true
         // and the next Read returns false.
         if (_pos >= _data.Length)
@@ -83,7 +83,7 @@ internal sealed class RtfLexer
 
         byte b = _data[_pos];
 
-        // \'xx hex de byte
+        // \'xx hex byte
         if (b == (byte)'\'')
         {
             _pos++;
@@ -98,14 +98,14 @@ internal sealed class RtfLexer
             return new RtfToken { Type = RtfTokenType.HexByte, Value = v };
         }
 
-        // Símbolo de controle (não-alfabético e não-'): \{ \} \\ \-
+        // Control symbol (not a letter and not '): \{ \} \\ \-
         if (!IsAsciiLetter(b))
         {
             _pos++;
             return new RtfToken { Type = RtfTokenType.ControlSymbol, Value = b };
         }
 
-        // Palavra de controle: letras + param numérico (signed) + espaço opcional delimitador.
+        // Control word: letters + signed numeric parameter + optional delimiting space.
         int nameStart = _pos;
         while (_pos < _data.Length && IsAsciiLetter(_data[_pos]))
             _pos++;
@@ -127,11 +127,11 @@ internal sealed class RtfLexer
         }
         if (neg) value = -value;
 
-        // Consome 1 espaço delimitador.
+        // Consumes 1 delimiting space.
         if (_pos < _data.Length && _data[_pos] == (byte)' ')
             _pos++;
 
-        // \binN: salta N bytes raw.
+        // \binN: skips N raw bytes.
         if (word == "bin" && hasParam && value > 0)
         {
             // Skips the raw payload so its bytes never turn into tokens. The comparison avoids

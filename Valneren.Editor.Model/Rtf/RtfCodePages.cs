@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Valneren.Editor.Rtf;
 
-/// <summary>Mapeamento RTF charset → codepage Windows + registro de gerenciadores de codificação ausentes no runtime.</summary>
+/// <summary>Соответствие charset RTF → кодовая страница Windows + регистрация недостающих в рантайме провайдеров кодировок.</summary>
 public static class RtfCodePages
 {
     /// <summary>
@@ -21,35 +21,35 @@ public static class RtfCodePages
     /// </summary>
     private static bool _registered;
 
-    /// <summary>Codificação de fallback para texto RTF sem referência de fonte/charset (ANSI 1252).</summary>
+    /// <summary>Кодировка по умолчанию для текста RTF без ссылки на шрифт/charset (ANSI 1252).</summary>
     public static Encoding Default => FromCodePage(1252);
 
-    /// <summary>Converte um valor de charset RTF em codepage Windows. Retorna 0 se desconhecido.</summary>
+    /// <summary>Переводит значение charset RTF в кодовую страницу Windows. Возвращает 0, если оно неизвестно.</summary>
     public static int CharsetToCodePage(int charset) => charset switch
     {
         0 => 1252,   // ANSI
-        2 => 1252,   // símbolo (não-BMP); usar ANSI como fallback de byte
+        2 => 1252,   // symbol (non-BMP); ANSI as the byte fallback
         77 => 10000, // Mac Roman
         128 => 932,  // Shift-JIS
         129 => 949,  // Hangul
         130 => 1361, // Johab
         134 => 936,  // GB2312
         136 => 950,  // Big5
-        161 => 1253, // Grego
-        162 => 1254, // Turco
-        163 => 1258, // Vietnamita
-        177 => 1255, // Hebraico
-        178 => 1256, // Árabe
-        186 => 1257, // Báltico
-        204 => 1251, // Cirílico
-        222 => 874,  // Tailandês
-        238 => 1250, // Europa Central
+        161 => 1253, // Greek
+        162 => 1254, // Turkish
+        163 => 1258, // Vietnamese
+        177 => 1255, // Hebrew
+        178 => 1256, // Arabic
+        186 => 1257, // Baltic
+        204 => 1251, // Cyrillic
+        222 => 874,  // Thai
+        238 => 1250, // Central European
         254 => 437,  // PC-437
         255 => 850,  // OEM
-        _ => 0,      // Desconhecido
+        _ => 0,      // Unknown
     };
 
-    /// <summary>Retorna codificação para codepage com fallback seguro para 1252 em caso de falha.</summary>
+    /// <summary>Возвращает кодировку для кодовой страницы, при сбое — надёжный откат на 1252.</summary>
     public static Encoding FromCodePage(int codePage)
     {
         EnsureRegistered();
