@@ -3,10 +3,10 @@
  */
 namespace Valneren.Core.Settings;
 
-/// <summary>Доступ к таблице <c>settings</c>: одна строка key/value на каждый параметр.</summary>
+/// <summary>Доступ к таблице <c>settings</c>: одна строка (id = 1), по столбцу на каждый параметр.</summary>
 public interface ISettingsRepository
 {
-    /// <summary>Возвращает настройки; отсутствующие ключи берут значения по умолчанию.</summary>
+    /// <summary>Возвращает настройки; без строки настроек — исключение.</summary>
     AppSettings Get();
 
     void Save(AppSettings settings);
