@@ -313,9 +313,9 @@ public sealed class EditorController
 
         // Only single characters typed without a selection join a run. Pasted text or a replaced
         // selection always takes its own snapshot and ends the run.
-        var glance = text.Length == 1 && !HasSelection;
-        PushUndo(coalesce: glance && _typingRun);
-        _typingRun = glance;
+        var singleKeystroke = text.Length == 1 && !HasSelection;
+        PushUndo(coalesce: singleKeystroke && _typingRun);
+        _typingRun = singleKeystroke;
         DeleteSelectionCore();
 
         var paragraph = _outline[Caret.Paragraph];
