@@ -400,13 +400,13 @@ public sealed class EditorController
 
         // Holds the full content width. Each cell's right edge is width * column / 2: half the
         // width for column 1 and the full width for column 2.
-        var half = _document.Section.ContentWidthTwips;
+        var contentWidth = _document.Section.ContentWidthTwips;
         var row = new TableRow { Format = RowFormat.Default with { CellPaddingTwips = 108 } };
         for (var column = 1; column <= 2; column++)
         {
             // Explicit edge positions: column 2 ends exactly at the right margin,
             // column 1 at half the content width.
-            var cell = new TableCell { Format = CellFormat.Default with { RightEdgeTwips = half * column / 2 } };
+            var cell = new TableCell { Format = CellFormat.Default with { RightEdgeTwips = contentWidth * column / 2 } };
             cell.Blocks.Add(new Paragraph());
             row.Cells.Add(cell);
         }
