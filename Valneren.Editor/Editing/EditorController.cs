@@ -482,13 +482,13 @@ public sealed class EditorController
         }
 
         PushUndo(coalesce: false);
-        var intoNext = Caret;
+        var joinPoint = Caret;
         // The caret is moved into the next paragraph so MergeWithPrevious can pull that paragraph
         // onto the current one. The caret is then returned to the old join point, which is still
         // the same index and offset after the merge.
         Caret = new DocumentPosition(Caret.Paragraph + 1, 0);
         MergeWithPrevious();
-        MoveToAfterEdit(intoNext);
+        MoveToAfterEdit(joinPoint);
     }
 
     public void DeleteSelection()
