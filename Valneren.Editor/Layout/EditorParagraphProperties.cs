@@ -39,9 +39,9 @@ internal sealed class EditorParagraphProperties : TextParagraphProperties
 
         // Десятичная табуляция выравнивает по разделителю текущей культуры интерфейса,
         // по умолчанию по запятой.
-        string culture = CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
+        string separator = CultureInfo.CurrentUICulture.NumberFormat.NumberDecimalSeparator;
         // A separator of several characters is reduced to its first character.
-        char decimalSeparator = culture.Length > 0 ? culture[0] : ',';
+        char decimalSeparator = separator.Length > 0 ? separator[0] : ',';
 
         var tabs = new List<TextTabProperties>(format.TabStops.Count);
         foreach (TabStop tab in format.TabStops)
