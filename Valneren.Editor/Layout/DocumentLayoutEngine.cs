@@ -238,10 +238,10 @@ public sealed class DocumentLayoutEngine
         for (int i = index; i < blocks.Count && blocks[i] is Paragraph p; i++)
         {
             bool join = p.Format.KeepWithNext;
-            bool cap = join || p.Format.KeepTogether;
+            bool whole = join || p.Format.KeepTogether;
             // Linked or keep-together paragraphs are measured whole; the closing breakable
             // paragraph counts only its first line.
-            group += MeasureParagraph(p, width, cap ? int.MaxValue : 1);
+            group += MeasureParagraph(p, width, whole ? int.MaxValue : 1);
             if (!join)
                 break;
         }
