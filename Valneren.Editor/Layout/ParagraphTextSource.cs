@@ -20,9 +20,6 @@ namespace Valneren.Editor.Layout;
 /// </summary>
 internal sealed class ParagraphTextSource : TextSource
 {
-    private const char PageBreak = '\f';
-    private const char LineBreak = '\u2028';
-
     private readonly Paragraph _paragraph;
     private readonly string _display; // the text the user sees (case transforms applied)
     private readonly int[] _starts; // display offset where each run begins
@@ -68,7 +65,7 @@ internal sealed class ParagraphTextSource : TextSource
 
     /// <summary>True when text up to <paramref name="end"/> ends with a page break.</summary>
     public bool EndsWithPageBreak(int end) =>
-        end > 0 && end <= Text.Length && Text[end - 1] == PageBreak;
+        end > 0 && end <= Text.Length && Text[end - 1] == DocumentChars.PageBreak;
 
     public override TextRun GetTextRun(int textSourceCharacterIndex)
     {
@@ -80,7 +77,7 @@ internal sealed class ParagraphTextSource : TextSource
         var ch = _display[textSourceCharacterIndex];
         // A break is consumed as its own one-character end-of-line run, so the formatter's next
         // call starts just after it.
-        if (ch == PageBreak || ch == LineBreak)
+        if (ch == DocumentChars.PageBreak || ch == DocumentChars.LineBreak)
             return new TextEndOfLine(1);
 
         var run = RunIndexAt(textSourceCharacterIndex);
@@ -92,7 +89,7 @@ internal sealed class ParagraphTextSource : TextSource
         for (var i = textSourceCharacterIndex; i < runEnd; i++)
         {
             var c = _display[i];
-            if (c == PageBreak || c == LineBreak)
+            if (c == DocumentChars.PageBreak || c == DocumentChars.LineBreak)
             {
                 end = i;
                 break;
