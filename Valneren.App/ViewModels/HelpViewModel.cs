@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valneren.Core.Licensing;
 using System.IO;
-using Valneren.Core.Licensing;
 using System.Runtime.InteropServices;
 
 namespace Valneren.App.ViewModels;

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valneren.Core.Licensing;
-using Valneren.Core.Licensing;
 using System.Text.Json;
 
 namespace Valneren.App.ViewModels;
