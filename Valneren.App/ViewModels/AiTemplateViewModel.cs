@@ -65,7 +65,7 @@ public sealed partial class AiTemplateViewModel : ObservableObject
     /// Counts the raw text, while ConvertAsync checks the trimmed text against the same 30000
     /// limit.
     /// </summary>
-    public string CharsText => $"{InputText.Length} из {30000} символов";
+    public string CharsText => $"{InputText.Length} из {AiTemplateAssistant.MaxChars} символов";
 
     public string IinWarning =>
         AiTemplateAssistant.LooksLikeIin(InputText) ? "Похоже на ИИН, удалите персональные данные." : string.Empty;
@@ -81,12 +81,12 @@ public sealed partial class AiTemplateViewModel : ObservableObject
             Status = "Вставьте текст шаблона.";
             return;
         }
-        if (input.Length < 80)
+        if (input.Length < AiTemplateAssistant.MinChars)
         {
             Status = AiTemplateAssistant.Describe("too_short", 0, 0);
             return;
         }
-        if (input.Length > 30000)
+        if (input.Length > AiTemplateAssistant.MaxChars)
         {
             Status = AiTemplateAssistant.Describe("too_long", 0, 0);
             return;
