@@ -234,10 +234,10 @@ public sealed partial class TemplatesViewModel : ObservableObject
 
         if (relocate && _opened is { } origin)
         {
-            var (type, name) = ClassifyByFolder(fullPath);
+            var (setName, type) = ClassifyByFolder(fullPath);
             // Upsert по пути не сведёт запись к исходной: это новый путь, будет вторая запись.
             // Переносим саму запись — её id (и «последнее использование») сохраняются.
-            _templates.Relocate(origin.Id, fullPath, type, name, fileName);
+            _templates.Relocate(origin.Id, fullPath, setName, type, fileName);
             try
             {
                 File.Delete(origin.FullPath);
@@ -374,11 +374,11 @@ public sealed partial class TemplatesViewModel : ObservableObject
                     unknownTokens.UnionWith(unknown);
                 }
 
-                var (type, name) = ClassifyByFolder(file);
+                var (setName, type) = ClassifyByFolder(file);
                 // The record is passed with id 0, the tokens as a JSON array and the current UTC
                 // time.
                 _templates.Upsert(new Template(
-                    0, type, name,
+                    0, setName, type,
                     Path.GetFileName(file), file,
                     JsonSerializer.Serialize(tokens), DateTime.UtcNow));
                 scanned++;
@@ -425,9 +425,9 @@ public sealed partial class TemplatesViewModel : ObservableObject
         try
         {
             var tokens = ModelFiller.FindTokens(RtfReader.Read(File.ReadAllBytes(path))).ToArray();
-            var (type, name) = ClassifyByFolder(path);
+            var (setName, type) = ClassifyByFolder(path);
             _templates.Upsert(new Template(
-                0, type, name, Path.GetFileName(path), path,
+                0, setName, type, Path.GetFileName(path), path,
                 JsonSerializer.Serialize(tokens), DateTime.UtcNow));
         }
         catch
@@ -436,7 +436,7 @@ public sealed partial class TemplatesViewModel : ObservableObject
     }
 
     /// <summary>Папка верхнего уровня задаёт набор шаблонов, вложенные — тип документа (через « / »).</summary>
-    private (string Type, string TemplateName) ClassifyByFolder(string path)
+    private (string SetName, string Type) ClassifyByFolder(string path)
     {
         // With root C:\T, C:\T\Set\Sale\Flat\a.rtf gives ("Set", "Sale / Flat"), C:\T\Set\a.rtf
         // gives ("Set", "Без типа"), and C:\T\a.rtf gives ("Без набора", "Без типа").
