@@ -139,7 +139,7 @@ public partial class App : Application
 
         // With --tray the app starts hidden and can be reached only from the tray icon or a second
         // launch.
-        if (!e.Args.Contains("--tray")) main.Show();
+        if (!e.Args.Contains(AutoStart.TrayArg)) main.Show();
     }
 
     /// <summary>
