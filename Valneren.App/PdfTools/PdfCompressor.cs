@@ -15,7 +15,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using System.Windows.Media.Imaging;
 using Windows.Data.Pdf;
 using Windows.Storage.Streams;
-using ScanColor = Valneren.App.Scanning.ScanColor;
 
 namespace Valneren.App.PdfTools;
 
