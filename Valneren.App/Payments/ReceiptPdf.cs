@@ -78,7 +78,7 @@ public static class ReceiptPdf
         using var jpeg = new MemoryStream();
         encoder.Save(jpeg);
 
-        return Valneren.Core.Pdf.ImagePdfWriter.Write([new PdfPageImage(jpeg.ToArray(), Dpi)]);
+        return ImagePdfWriter.Write([new PdfPageImage(jpeg.ToArray(), Dpi)]);
     }
 
     /// <summary>Строка «метка   значение» — метка серым, значение жирным.</summary>
