@@ -165,7 +165,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
     // Отображаемые фамилии для реестра: слот из снимка имён или, для старых
     // документов, клиент по id из текущей базы. Разделитель — '; ' (в строке
     // pipe уже разбит на участников)
-    private static string RegistryClientName(Valneren.Core.Documents.Document d,
+    private static string RegistryClientName(Document d,
         Dictionary<long, string> namesById)
     {
         // RemoveEmptyEntries drops the empty positions, so "Ivanov||Petrov|" shows as "Ivanov;
@@ -304,7 +304,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
         return list;
     }
 
-    public void OpenForEdit(Valneren.Core.Documents.Document document)
+    public void OpenForEdit(Document document)
     {
         _currentDocumentId = document.Id;
         _currentFilePath = string.IsNullOrWhiteSpace(document.FilePath) ? null : document.FilePath;
@@ -567,7 +567,7 @@ public sealed partial class DocumentsViewModel : ObservableObject
         Client1?.Id, Client2?.Id, Client3?.Id, Client4?.Id,
         DocDate.ToString("yyyy-MM-dd"), ParseAmountDecimal(), filePath, _selectedTariffCode, ClientNamesForSave());
 
-    private Valneren.Core.Documents.Document BuildDocument(long id, string status, string number,
+    private Document BuildDocument(long id, string status, string number,
         string filePath, byte[] rtf, byte[] docx, DateTime created, DateTime updated) => new(
             id, SelectedTemplate?.Type ?? string.Empty, SelectedTemplate?.Id,
             Client1?.Id, Client2?.Id, Client3?.Id, Client4?.Id,
