@@ -62,7 +62,7 @@ public partial class DocumentsPage : UserControl
     }
 
     // Редактор документа, размещённый внутри EditorPanel.
-    private Valneren.Editor.Controls.DocumentEditor Editor => DocEditor.Inner;
+    private DocumentEditor Editor => DocEditor.Inner;
 
     // ----------------------------------------------------------- шаблоны --
 
