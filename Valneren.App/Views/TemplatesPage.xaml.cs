@@ -104,7 +104,7 @@ public partial class TemplatesPage : UserControl
     /// Walks the node and every descendant depth-first; a folder holding two templates and a
     /// subfolder with one more yields three.
     /// </summary>
-    private static void CollectTemplates(TemplateNode node, List<Valneren.Core.Templates.Template> into)
+    private static void CollectTemplates(TemplateNode node, List<Template> into)
     {
         if (node.Template is { } template)
         {
@@ -123,7 +123,7 @@ public partial class TemplatesPage : UserControl
             _vm.Status = "Выберите в списке шаблон или папку, которые нужно удалить.";
             return;
         }
-        var templates = new List<Valneren.Core.Templates.Template>();
+        var templates = new List<Template>();
         CollectTemplates(node, templates);
         // Built-in templates are silently dropped; for a folder of three templates, one of them
         // built-in, the prompt asks about two.
@@ -300,18 +300,18 @@ public partial class TemplatesPage : UserControl
         }
         // The import target is always LocalApplicationData\Valneren\Templates, whatever library
         // folder is currently open.
-        var target = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Valneren", "Templates");
+        var target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valneren", "Templates");
         // Full paths with trailing separators removed make "C:\Data\Templates\" and
         // "c:\data\templates" compare equal under the case-insensitive comparison.
-        var normSource = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(source));
-        var normTarget = System.IO.Path.TrimEndingDirectorySeparator(System.IO.Path.GetFullPath(target));
+        var normSource = Path.TrimEndingDirectorySeparator(Path.GetFullPath(source));
+        var normTarget = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target));
         if (string.Equals(normSource, normTarget, StringComparison.OrdinalIgnoreCase))
         {
             _vm.Status = "Это уже папка шаблонов программы. Выберите папку со старыми шаблонами.";
             return;
         }
         // Does nothing if the folder already exists.
-        System.IO.Directory.CreateDirectory(target);
+        Directory.CreateDirectory(target);
         var result = LegacyTemplateImporter.Import(source, target);
 
         // The imported templates live in the program folder — switch to it and rescan.
