@@ -57,7 +57,7 @@ public partial class EditorPanel : UserControl
 		var paginator = Editor.CreatePrintPaginator();
 		if (paginator is null) { return; }
 
-		var dialog = new System.Windows.Controls.PrintDialog();
+		var dialog = new PrintDialog();
 		if (dialog.ShowDialog() != true) { return; }
 
 		PrintHelper.Print(dialog, paginator, "Нотариальный документ");
@@ -185,7 +185,7 @@ public partial class EditorPanel : UserControl
 	// заменял значение, а не дописывался к нему.
 	private void MarginBox_GotKeyboardFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
 	{
-		if (sender is System.Windows.Controls.TextBox box) { box.SelectAll(); }
+		if (sender is TextBox box) { box.SelectAll(); }
 	}
 	private static string CmText(int twips) => Twips.ToCm(twips).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
 	/// <summary>
