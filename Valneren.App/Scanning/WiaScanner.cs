@@ -165,11 +165,9 @@ public static class WiaScanner
             object destination = source;
             // A null result means the PNG transfer failed with a non-device error, so the same
             // source is asked again for BMP.
-            var data = Transfer(destination, FormatPng)
-                       ?? Transfer(destination, FormatBmp)
-                       ?? throw new ScannerException("Сканер не вернул изображение.");
-
-            return data;
+            return Transfer(destination, FormatPng)
+                   ?? Transfer(destination, FormatBmp)
+                   ?? throw new ScannerException("Сканер не вернул изображение.");
         }
         catch (COMException ex)
         {
